@@ -1,0 +1,1558 @@
+using System;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Runtime.ConstrainedExecution;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
+using System.Security;
+using System.Security.Permissions;
+using System.Threading;
+using c;
+
+internal partial class Module1
+{
+	/// <summary>
+	/// FixedAddressValueType keeps each of these statics at one address for the life of the domain,
+	/// so native code can hold pointers to them.
+	/// </summary>
+	[FixedAddressValueType]
+	internal static int exitHandlerEntered;
+	[FixedAddressValueType]
+	internal static Progress nativeProgress;
+	[FixedAddressValueType]
+	internal static Progress processProgress;
+	[FixedAddressValueType]
+	internal static int appDomainInitialized;
+	[FixedAddressValueType]
+	internal static bool perDomainInitialized;
+	[FixedAddressValueType]
+	internal static Progress domainProgress;
+	[FixedAddressValueType]
+	internal static Progress vtableProgress;
+	[FixedAddressValueType]
+	internal static unsafe delegate*<void>* __onexitend_app_domain;
+	[FixedAddressValueType]
+	internal static unsafe void* lockHandle;
+	[FixedAddressValueType]
+	internal static int lockCount;
+	[FixedAddressValueType]
+	internal static ulong __exit_list_size_app_domain;
+	[FixedAddressValueType]
+	internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+
+	/// <summary>
+	/// The exit-list pointer fields hold encoded values, and they must pass through DecodePointer
+	/// before use.
+	/// </summary>
+	[DllImport("KERNEL32.dll")]
+	[SuppressUnmanagedCodeSecurity]
+	[SecurityCritical]
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	public static extern unsafe void* DecodePointer(void* _Ptr);
+
+	[DllImport("KERNEL32.dll")]
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	[SuppressUnmanagedCodeSecurity]
+	[SecurityCritical]
+	public static extern unsafe void* EncodePointer(void* _Ptr);
+
+	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	internal static extern void _invalid_parameter_noinfo_noreturn();
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe void opj_set_default_decoder_parameters(opj_dparameters* p0);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe opj_dinfo* opj_create_decompress(CODEC_FORMAT p0);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe int cio_tell(opj_cio* p0);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe opj_image* opj_image_create(int p0, 
+		opj_image_comptparm* p1, COLOR_SPACE p2);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe opj_event_mgr* opj_set_event_mgr(opj_common_struct* p0, 
+		opj_event_mgr* p1, void* p2);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe void opj_setup_encoder(opj_cinfo* p0, 
+		opj_cparameters* p1, opj_image* p2);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe opj_image* opj_decode(opj_dinfo* p0, opj_cio* p1);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void opj_setup_decoder(opj_dinfo* p0, 
+		opj_dparameters* p1);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe int opj_encode(opj_cinfo* p0, opj_cio* p1, 
+		opj_image* p2, sbyte* p3);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void opj_cio_close(opj_cio* p0);
+
+	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void __ExceptionPtrDestroy(void* p0);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe void delete(void* p0, ulong p1);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe void opj_image_destroy(opj_image* p0);
+
+	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void __std_exception_copy(__std_exception_data* p0, 
+		__std_exception_data* p1);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe void opj_destroy_compress(opj_cinfo* p0);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe void opj_destroy_decompress(opj_dinfo* p0);
+
+	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void __ExceptionPtrCopy(void* p0, void* p1);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void* @new(ulong p0);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe opj_cinfo* opj_create_compress(CODEC_FORMAT p0);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe opj_cio* opj_cio_open(opj_common_struct* p0, byte* p1, 
+		int p2);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void DeallocateBytes(void* p0, ulong p1);
+
+	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void __std_exception_destroy(__std_exception_data* p0);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe charls.ApiResult JpegLsDecode(void* p0, ulong p1, 
+		void* p2, ulong p3, JlsParameters* p4, sbyte* p5);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe charls.ApiResult JpegLsEncode(void* p0, ulong p1, 
+		ulong* p2, void* p3, ulong p4, JlsParameters* p5, sbyte* p6);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe int jpeg12_resync_to_restart(jpeg_decompress_struct* p0, 
+		int p1);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe jpeg_error_mgr* jpeg12_std_error(jpeg_error_mgr* p0);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe int jpeg12_read_header(jpeg_decompress_struct* p0, 
+		int p1);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void jpeg12_simple_lossless(jpeg_compress_struct* p0, 
+		int p1, int p2);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void jpeg12_set_defaults(jpeg_compress_struct* p0);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void jpeg12_start_compress(jpeg_compress_struct* p0, 
+		int p1);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe void jpeg12_CreateDecompress(jpeg_decompress_struct* p0, 
+		int p1, ulong p2);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe void jpeg12_destroy_compress(jpeg_compress_struct* p0);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe int jpeg12_start_decompress(jpeg_decompress_struct* p0);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void jpeg12_finish_compress(jpeg_compress_struct* p0);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void jpeg12_set_quality(jpeg_compress_struct* p0, 
+		int p1, int p2);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void jpeg12_CreateCompress(jpeg_compress_struct* p0, 
+		int p1, ulong p2);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void jpeg12_calc_output_dimensions(
+		jpeg_decompress_struct* p0);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe void jpeg12_set_colorspace(jpeg_compress_struct* p0, 
+		J_COLOR_SPACE p1);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe void jpeg12_simple_progression(jpeg_compress_struct* p0);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe uint jpeg12_read_scanlines(jpeg_decompress_struct* p0, 
+		short** p1, uint p2);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe uint jpeg12_write_scanlines(jpeg_compress_struct* p0, 
+		short** p1, uint p2);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe void jpeg12_destroy_decompress(
+		jpeg_decompress_struct* p0);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe void jpeg16_calc_output_dimensions(
+		jpeg_decompress_struct* p0);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe int jpeg16_start_decompress(jpeg_decompress_struct* p0);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void jpeg16_simple_progression(jpeg_compress_struct* p0);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe uint jpeg16_write_scanlines(jpeg_compress_struct* p0, 
+		ushort** p1, uint p2);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe void jpeg16_set_defaults(jpeg_compress_struct* p0);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe void jpeg16_destroy_decompress(
+		jpeg_decompress_struct* p0);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe uint jpeg16_read_scanlines(jpeg_decompress_struct* p0, 
+		ushort** p1, uint p2);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void jpeg16_start_compress(jpeg_compress_struct* p0, 
+		int p1);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe void jpeg16_finish_compress(jpeg_compress_struct* p0);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe void jpeg16_set_quality(jpeg_compress_struct* p0, 
+		int p1, int p2);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void jpeg16_set_colorspace(jpeg_compress_struct* p0, 
+		J_COLOR_SPACE p1);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void jpeg16_destroy_compress(jpeg_compress_struct* p0);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe jpeg_error_mgr* jpeg16_std_error(jpeg_error_mgr* p0);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe void jpeg16_CreateDecompress(jpeg_decompress_struct* p0, 
+		int p1, ulong p2);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe int jpeg16_read_header(jpeg_decompress_struct* p0, 
+		int p1);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe void jpeg16_simple_lossless(jpeg_compress_struct* p0, 
+		int p1, int p2);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void jpeg16_CreateCompress(jpeg_compress_struct* p0, 
+		int p1, ulong p2);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe int jpeg16_resync_to_restart(jpeg_decompress_struct* p0, 
+		int p1);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe jpeg_error_mgr* jpeg8_std_error(jpeg_error_mgr* p0);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe void jpeg8_CreateDecompress(jpeg_decompress_struct* p0, 
+		int p1, ulong p2);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void jpeg8_calc_output_dimensions(
+		jpeg_decompress_struct* p0);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void jpeg8_destroy_decompress(jpeg_decompress_struct* p0);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe int jpeg8_read_header(jpeg_decompress_struct* p0, 
+		int p1);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe int jpeg8_start_decompress(jpeg_decompress_struct* p0);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe void jpeg8_set_defaults(jpeg_compress_struct* p0);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe void jpeg8_set_quality(jpeg_compress_struct* p0, 
+		int p1, int p2);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe uint jpeg8_write_scanlines(jpeg_compress_struct* p0, 
+		byte** p1, uint p2);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void jpeg8_start_compress(jpeg_compress_struct* p0, 
+		int p1);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void jpeg8_finish_compress(jpeg_compress_struct* p0);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void jpeg8_CreateCompress(jpeg_compress_struct* p0, 
+		int p1, ulong p2);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void jpeg8_destroy_compress(jpeg_compress_struct* p0);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe uint jpeg8_read_scanlines(jpeg_decompress_struct* p0, 
+		byte** p1, uint p2);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void jpeg8_set_colorspace(jpeg_compress_struct* p0, 
+		J_COLOR_SPACE p1);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void jpeg8_simple_lossless(jpeg_compress_struct* p0, 
+		int p1, int p2);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern unsafe int jpeg8_resync_to_restart(jpeg_decompress_struct* p0, 
+		int p1);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void jpeg8_simple_progression(jpeg_compress_struct* p0);
+
+	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	internal static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
+
+	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	internal static extern void terminate();
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern unsafe void* _getFiberPtrId();
+
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern void _cexit();
+
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern void Sleep(uint p0);
+
+	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern void abort();
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal static extern void __security_init_cookie();
+
+	internal static unsafe void* @new(ulong _Size, void* _Where)
+	{
+		// This is the placement form. No memory is allocated, _Size is ignored and the caller's
+		// address is returned.
+		return _Where;
+	}
+
+	internal static unsafe void DestroyExceptionPtr(std.exception_ptr* p0)
+	{
+		__ExceptionPtrDestroy(p0);
+	}
+
+	[SpecialName]
+	internal static unsafe std.exception_ptr* CopyExceptionPtr(std.exception_ptr* p0, std.exception_ptr* p1)
+	{
+		__ExceptionPtrCopy(p0, p1);
+		return p0;
+	}
+
+	internal static long MaxLongValue()
+	{
+		return long.MaxValue;
+	}
+
+	internal static unsafe void AssignChar(sbyte* p0, sbyte* p1)
+	{
+		*p0 = *p1;
+	}
+
+	internal static unsafe void DestructContainerBase(std._Container_base0* p0)
+	{
+	}
+
+	/// <summary>
+	/// This clears the first pointer-sized field so the new base starts empty. The second argument
+	/// is ignored.
+	/// </summary>
+	[SpecialName]
+	internal static unsafe std._Container_base12* ConstructContainerBase(std._Container_base12* p0, 
+		std._Container_base12* __unnamed001)
+	{
+		*(long*)p0 = 0L;
+		return p0;
+	}
+
+	internal static unsafe void AdoptContainer(std._Iterator_base12* p0, std._Container_base12* p1)
+	{
+		// A null container leaves the iterator's first field unchanged rather than clearing it.
+		if (p1 != null)
+			*(long*)p0 = *(long*)p1;
+	}
+
+	internal static ulong GetCount(ulong p0)
+	{
+		return p0;
+	}
+
+	internal static unsafe void* AllocateBytes(ulong p0)
+	{
+		return @new(p0);
+	}
+
+	internal static unsafe opj_cinfo* Opj_create_compress(CODEC_FORMAT format)
+	{
+		return opj_create_compress(format);
+	}
+
+	internal static unsafe opj_event_mgr* Opj_set_event_mgr(opj_common_struct* cinfo, 
+		opj_event_mgr* e, void* context)
+	{
+		return opj_set_event_mgr(cinfo, e, context);
+	}
+
+	internal static unsafe opj_image* Opj_image_create(int numcmpts, 
+		opj_image_comptparm* cmptparms, COLOR_SPACE clrspc)
+	{
+		return opj_image_create(numcmpts, cmptparms, clrspc);
+	}
+
+	internal static unsafe void Opj_setup_encoder(opj_cinfo* cinfo, 
+		opj_cparameters* parameters, opj_image* image)
+	{
+		opj_setup_encoder(cinfo, parameters, image);
+	}
+
+	internal static unsafe opj_cio* Opj_cio_open(opj_common_struct* cinfo, byte* buffer, 
+		int length)
+	{
+		// length is an int, so a single buffer is limited to 2147483647 bytes.
+		return opj_cio_open(cinfo, buffer, length);
+	}
+
+	internal static unsafe int Opj_encode(opj_cinfo* cinfo, opj_cio* cio, 
+		opj_image* image, sbyte* index)
+	{
+		return opj_encode(cinfo, cio, image, index);
+	}
+
+	internal static unsafe void Opj_cio_close(opj_cio* cio)
+	{
+		opj_cio_close(cio);
+	}
+
+	internal static unsafe void Opj_image_destroy(opj_image* image)
+	{
+		opj_image_destroy(image);
+	}
+
+	internal static unsafe void Opj_destroy_compress(opj_cinfo* cinfo)
+	{
+		opj_destroy_compress(cinfo);
+	}
+
+	internal static unsafe int Cio_tell(opj_cio* cio)
+	{
+		return cio_tell(cio);
+	}
+
+	internal static unsafe opj_dinfo* Opj_create_decompress(CODEC_FORMAT format)
+	{
+		return opj_create_decompress(format);
+	}
+
+	internal static unsafe void Opj_setup_decoder(opj_dinfo* dinfo, 
+		opj_dparameters* parameters)
+	{
+		opj_setup_decoder(dinfo, parameters);
+	}
+
+	internal static unsafe opj_image* Opj_decode(opj_dinfo* dinfo, opj_cio* cio)
+	{
+		return opj_decode(dinfo, cio);
+	}
+
+	internal static unsafe void Opj_destroy_decompress(opj_dinfo* dinfo)
+	{
+		opj_destroy_decompress(dinfo);
+	}
+
+	internal static unsafe void Opj_set_default_decode_parameters(opj_dparameters* parameters)
+	{
+		opj_set_default_decoder_parameters(parameters);
+	}
+
+	internal static unsafe void DestructPair(std.db* p0)
+	{
+	}
+
+	internal static unsafe void DestructOtherPair(std.dc* p0)
+	{
+	}
+
+	internal static unsafe void DestructString(std.dd* p0)
+	{
+	}
+
+	internal static unsafe void DestructBuffer(std.dd._Bxty* p0)
+	{
+	}
+
+	internal static unsafe std.dg* CopyAllocator(std.dg* p0, std.dg* p1)
+	{
+		return p0;
+	}
+
+	internal static unsafe std.dd* GetPairString(std.db* p0)
+	{
+		// These accessors all return p0's own address, so both the string and the allocator are
+		// addressed at offset zero of the pair.
+		return (std.dd*)p0;
+	}
+
+	internal static unsafe std.dd* GetPairStringConst(std.db* p0)
+	{
+		return (std.dd*)p0;
+	}
+
+	internal static unsafe std.dg* GetPairAllocator(std.db* p0)
+	{
+		return (std.dg*)p0;
+	}
+
+	internal static unsafe std.dg* GetPairAllocatorConst(std.db* p0)
+	{
+		return (std.dg*)p0;
+	}
+
+	internal static unsafe void ClearPair(std.db* p0)
+	{
+	}
+
+	internal static unsafe ulong GetMaxSize(std.bw* p0)
+	{
+		// This is 2^63 - 1, or 9223372036854775807. It is below the ulong.MaxValue returned by
+		// GetAllocatorMaxSize, so taking the minimum of the two yields this value.
+		return 9223372036854775807UL;
+	}
+
+	internal static unsafe ulong* MaxOf(ulong* p0, ulong* p1)
+	{
+		// On a tie this returns p0. It returns one of the argument pointers, so the result aliases
+		// the caller's storage.
+		return *p0 >= *p1 ? p0 : p1;
+	}
+
+	internal static unsafe sbyte* AllocateChars(std.dg* p0, ulong p1)
+	{
+		void* ptr;
+		// Requests of 4096 bytes or more go through vo, and 1 to 4095 bytes go through @new. A
+		// zero request returns null without allocating, so null here does not mean the allocation
+		// failed.
+		if (p1 >= 4096UL)
+			ptr = vo(p1);
+		else if (p1 != 0UL)
+			ptr = @new(p1);
+		else
+			ptr = null;
+		return (sbyte*)ptr;
+	}
+
+	internal static unsafe std.dd* GetOtherPairString(std.dc* p0)
+	{
+		return (std.dd*)p0;
+	}
+
+	internal static unsafe std.dd* GetOtherPairStringConst(std.dc* p0)
+	{
+		return (std.dd*)p0;
+	}
+
+	internal static unsafe std.dg* GetOtherPairAllocator(std.dc* p0)
+	{
+		return (std.dg*)p0;
+	}
+
+	internal static unsafe std.dg* GetOtherPairAllocatorConst(std.dc* p0)
+	{
+		return (std.dg*)p0;
+	}
+
+	internal static unsafe ulong GetAllocatorMaxSize(std.dg* __unnamed000)
+	{
+		return ulong.MaxValue;
+	}
+
+	internal static unsafe ulong* MinOf(ulong* p0, ulong* p1)
+	{
+		// On a tie this returns p0, the same as MaxOf.
+		return *p1 >= *p0 ? p0 : p1;
+	}
+
+	internal static unsafe sbyte* Unfancy(sbyte* p0)
+	{
+		return p0;
+	}
+
+	internal static unsafe sbyte** AddressOf(sbyte** p0)
+	{
+		return p0;
+	}
+
+	internal static unsafe void DestroyPointer(std.dg* p0, sbyte** p1)
+	{
+	}
+
+	internal static unsafe void ConstructPointer(std.dg* p0, sbyte** p1, sbyte** p2)
+	{
+		*(long*)p1 = *(long*)p2;
+	}
+
+	internal static unsafe void* AllocateAligned(ulong p0)
+	{
+		// This uses the same thresholds as AllocateChars: 4096 or more through vo, 1 to 4095
+		// through @new, and zero gives null.
+		if (p0 >= 4096UL)
+			return vo(p0);
+		return p0 != 0UL ? @new(p0) : (void*)null;
+	}
+
+	internal static unsafe std.dd._Bxty* GetBuffer(std.dd._Bxty* p0)
+	{
+		return p0;
+	}
+
+	internal static unsafe std.dg* ForwardAllocator(std.dg* p0)
+	{
+		return p0;
+	}
+
+	internal static unsafe sbyte** ForwardPointer(sbyte** p0)
+	{
+		return p0;
+	}
+
+	internal static unsafe charls.ApiResult JpegLSEncode(void* destination, ulong destinationLength, 
+		ulong* bytesWritten, void* source, ulong sourceLength, JlsParameters* obj, 
+		sbyte* errorMessage)
+	{
+		return JpegLsEncode(destination, destinationLength, bytesWritten, 
+			source, sourceLength, 
+			obj, errorMessage);
+	}
+
+	internal static unsafe charls.ApiResult JpegLSDecode(void* destination, int destinationLength, 
+		void* source, ulong sourceLength, JlsParameters* obj, 
+		sbyte* errorMessage)
+	{
+		// destinationLength must be non-negative. It is sign-extended on widening, so -1 would
+		// reach the decoder as 18446744073709551615.
+		return JpegLsDecode(destination, (ulong)destinationLength, source, 
+			sourceLength,
+			obj, errorMessage);
+	}
+
+	internal static unsafe jpeg_error_mgr* jpeg_std_error_12(jpeg_error_mgr* err)
+	{
+		return jpeg12_std_error(err);
+	}
+
+	internal static unsafe void jpeg_create_compress_12(jpeg_compress_struct* cinfo)
+	{
+		// 62 and 512 are the library version and compress-structure size passed to libjpeg's
+		// create call. libjpeg checks both against its own values and raises an error on a
+		// mismatch, so they must match the native build.
+		jpeg12_CreateCompress(cinfo, 62, 512UL);
+	}
+
+	internal static unsafe void jpeg_set_defaults_12(jpeg_compress_struct* cinfo)
+	{
+		jpeg12_set_defaults(cinfo);
+	}
+
+	internal static unsafe void jpeg_set_quality_12(jpeg_compress_struct* cinfo, int quality, 
+		int b)
+	{
+		jpeg12_set_quality(cinfo, quality, b);
+	}
+
+	internal static unsafe void jpeg_simple_progression_12(jpeg_compress_struct* cinfo)
+	{
+		jpeg12_simple_progression(cinfo);
+	}
+
+	internal static unsafe void jpeg_simple_lossless_12(jpeg_compress_struct* cinfo, 
+		int predictor, int point_transform)
+	{
+		jpeg12_simple_lossless(cinfo, predictor, point_transform);
+	}
+
+	internal static unsafe void jpeg_set_colorspace_12(jpeg_compress_struct* cinfo, 
+		J_COLOR_SPACE in_color_space)
+	{
+		jpeg12_set_colorspace(cinfo, in_color_space);
+	}
+
+	internal static unsafe void jpeg_start_compress_12(jpeg_compress_struct* cinfo, int b)
+	{
+		jpeg12_start_compress(cinfo, b);
+	}
+
+	internal static unsafe uint jpeg_write_scanlines_12(jpeg_compress_struct* cinfo, 
+		short** scanlines, uint num_lines)
+	{
+		return jpeg12_write_scanlines(cinfo, scanlines, num_lines);
+	}
+
+	internal static unsafe void jpeg_finish_compress_12(jpeg_compress_struct* cinfo)
+	{
+		jpeg12_finish_compress(cinfo);
+	}
+
+	internal static unsafe void jpeg_destroy_compress_12(jpeg_compress_struct* cinfo)
+	{
+		jpeg12_destroy_compress(cinfo);
+	}
+
+	internal static unsafe void jpeg_create_decompress_12(jpeg_decompress_struct* dinfo)
+	{
+		// This is the same check using the decompress-structure size of 624 bytes. The 8-, 12- and
+		// 16-bit creators all pass the same pairs.
+		jpeg12_CreateDecompress(dinfo, 62, 624UL);
+	}
+
+	internal static unsafe int jpeg_read_header_12(jpeg_decompress_struct* dinfo, 
+		int require_image)
+	{
+		return jpeg12_read_header(dinfo, require_image);
+	}
+
+	internal static unsafe void jpeg_calc_output_dimensions_12(jpeg_decompress_struct* dinfo)
+	{
+		jpeg12_calc_output_dimensions(dinfo);
+	}
+
+	internal static unsafe int jpeg_start_decompress_12(jpeg_decompress_struct* dinfo)
+	{
+		return jpeg12_start_decompress(dinfo);
+	}
+
+	internal static unsafe uint jpeg_read_scanlines_12(jpeg_decompress_struct* dinfo, 
+		short** scanlines, uint max_lines)
+	{
+		return jpeg12_read_scanlines(dinfo, scanlines, max_lines);
+	}
+
+	internal static unsafe void jpeg_destroy_decompress_12(jpeg_decompress_struct* dinfo)
+	{
+		jpeg12_destroy_decompress(dinfo);
+	}
+
+	internal static unsafe int jpeg_resync_to_restart_12(jpeg_decompress_struct* dinfo, 
+		int desired)
+	{
+		return jpeg12_resync_to_restart(dinfo, desired);
+	}
+
+	internal static unsafe jpeg_error_mgr* jpeg_std_error_16(jpeg_error_mgr* err)
+	{
+		return jpeg16_std_error(err);
+	}
+
+	internal static unsafe void jpeg_create_compress_16(jpeg_compress_struct* cinfo)
+	{
+		jpeg16_CreateCompress(cinfo, 62, 512UL);
+	}
+
+	internal static unsafe void jpeg_set_defaults_16(jpeg_compress_struct* cinfo)
+	{
+		jpeg16_set_defaults(cinfo);
+	}
+
+	internal static unsafe void jpeg_set_quality_16(jpeg_compress_struct* cinfo, int quality, 
+		[MarshalAs(UnmanagedType.U1)] bool b)
+	{
+		// The 16-bit wrappers take a bool and pass 0 or 1. The 12-bit wrappers pass an int through
+		// unchanged.
+		jpeg16_set_quality(cinfo, quality, (b ? 1 : 0));
+	}
+
+	internal static unsafe void jpeg_simple_progression_16(jpeg_compress_struct* cinfo)
+	{
+		jpeg16_simple_progression(cinfo);
+	}
+
+	internal static unsafe void jpeg_simple_lossless_16(jpeg_compress_struct* cinfo, 
+		int predictor, int point_transform)
+	{
+		jpeg16_simple_lossless(cinfo, predictor, point_transform);
+	}
+
+	internal static unsafe void jpeg_set_colorspace_16(jpeg_compress_struct* cinfo, 
+		J_COLOR_SPACE in_color_space)
+	{
+		jpeg16_set_colorspace(cinfo, in_color_space);
+	}
+
+	internal static unsafe void jpeg_start_compress_16(jpeg_compress_struct* cinfo, 
+		[MarshalAs(UnmanagedType.U1)] bool b)
+	{
+		jpeg16_start_compress(cinfo, (b ? 1 : 0));
+	}
+
+	internal static unsafe void jpeg_write_scanlines_16(jpeg_compress_struct* cinfo, 
+		ushort** scanlines, uint num_lines)
+	{
+		// Unlike the 12-bit wrapper, this discards the count of lines written.
+		jpeg16_write_scanlines(cinfo, scanlines, num_lines);
+	}
+
+	internal static unsafe void jpeg_finish_compress_16(jpeg_compress_struct* cinfo)
+	{
+		jpeg16_finish_compress(cinfo);
+	}
+
+	internal static unsafe void jpeg_destroy_compress_16(jpeg_compress_struct* cinfo)
+	{
+		jpeg16_destroy_compress(cinfo);
+	}
+
+	internal static unsafe void jpeg_create_decompress_16(jpeg_decompress_struct* dinfo)
+	{
+		jpeg16_CreateDecompress(dinfo, 62, 624UL);
+	}
+
+	internal static unsafe int jpeg_read_header_16(jpeg_decompress_struct* dinfo, 
+		int require_image)
+	{
+		return jpeg16_read_header(dinfo, require_image);
+	}
+
+	internal static unsafe void jpeg_calc_output_dimensions_16(jpeg_decompress_struct* dinfo)
+	{
+		jpeg16_calc_output_dimensions(dinfo);
+	}
+
+	internal static unsafe int jpeg_start_decompress_16(jpeg_decompress_struct* dinfo)
+	{
+		return jpeg16_start_decompress(dinfo);
+	}
+
+	internal static unsafe uint jpeg_read_scanlines_16(jpeg_decompress_struct* dinfo, 
+		ushort** scanlines, uint max_lines)
+	{
+		return jpeg16_read_scanlines(dinfo, scanlines, max_lines);
+	}
+
+	internal static unsafe void jpeg_destroy_decompress_16(jpeg_decompress_struct* dinfo)
+	{
+		jpeg16_destroy_decompress(dinfo);
+	}
+
+	internal static unsafe int jpeg_resync_to_restart_16(jpeg_decompress_struct* dinfo, 
+		int desired)
+	{
+		return jpeg16_resync_to_restart(dinfo, desired);
+	}
+
+	internal static unsafe jpeg_error_mgr* jpeg_std_error_8(jpeg_error_mgr* err)
+	{
+		return jpeg8_std_error(err);
+	}
+
+	internal static unsafe void jpeg_create_compress_8(jpeg_compress_struct* cinfo)
+	{
+		jpeg8_CreateCompress(cinfo, 62, 512UL);
+	}
+
+	internal static unsafe void jpeg_set_defaults_8(jpeg_compress_struct* cinfo)
+	{
+		jpeg8_set_defaults(cinfo);
+	}
+
+	internal static unsafe void jpeg_set_quality_8(jpeg_compress_struct* cinfo, int quality, 
+		int force_baseline)
+	{
+		jpeg8_set_quality(cinfo, quality, force_baseline);
+	}
+
+	internal static unsafe void jpeg_simple_progression_8(jpeg_compress_struct* cinfo)
+	{
+		jpeg8_simple_progression(cinfo);
+	}
+
+	internal static unsafe void jpeg_simple_lossless_8(jpeg_compress_struct* cinfo, 
+		int predictor, int point_transform)
+	{
+		jpeg8_simple_lossless(cinfo, predictor, point_transform);
+	}
+
+	internal static unsafe void jpeg_set_colorspace_8(jpeg_compress_struct* cinfo, 
+		J_COLOR_SPACE in_color_space)
+	{
+		jpeg8_set_colorspace(cinfo, in_color_space);
+	}
+
+	internal static unsafe void jpeg_start_compress_8(jpeg_compress_struct* cinfo, 
+		int write_all_tables)
+	{
+		jpeg8_start_compress(cinfo, write_all_tables);
+	}
+
+	internal static unsafe void jpeg_write_scanlines_8(jpeg_compress_struct* cinfo, 
+		byte** scanlines, uint num_lines)
+	{
+		// The count of lines written is discarded here as well.
+		jpeg8_write_scanlines(cinfo, scanlines, num_lines);
+	}
+
+	internal static unsafe void jpeg_finish_compress_8(jpeg_compress_struct* cinfo)
+	{
+		jpeg8_finish_compress(cinfo);
+	}
+
+	internal static unsafe void jpeg_destroy_compress_8(jpeg_compress_struct* cinfo)
+	{
+		jpeg8_destroy_compress(cinfo);
+	}
+
+	internal static unsafe void jpeg_create_decompress_8(jpeg_decompress_struct* dinfo)
+	{
+		jpeg8_CreateDecompress(dinfo, 62, 624UL);
+	}
+
+	internal static unsafe int jpeg_read_header_8(jpeg_decompress_struct* dinfo, 
+		int require_image)
+	{
+		return jpeg8_read_header(dinfo, require_image);
+	}
+
+	internal static unsafe void jpeg_calc_output_dimensions_8(jpeg_decompress_struct* dinfo)
+	{
+		jpeg8_calc_output_dimensions(dinfo);
+	}
+
+	internal static unsafe int jpeg_start_decompress_8(jpeg_decompress_struct* dinfo)
+	{
+		return jpeg8_start_decompress(dinfo);
+	}
+
+	internal static unsafe uint jpeg_read_scanlines_8(jpeg_decompress_struct* dinfo, 
+		byte** scanlines, uint max_lines)
+	{
+		return jpeg8_read_scanlines(dinfo, scanlines, max_lines);
+	}
+
+	internal static unsafe void jpeg_destroy_decompress_8(jpeg_decompress_struct* dinfo)
+	{
+		jpeg8_destroy_decompress(dinfo);
+	}
+
+	internal static unsafe int jpeg_resync_to_restart_8(jpeg_decompress_struct* dinfo, 
+		int desired)
+	{
+		return jpeg8_resync_to_restart(dinfo, desired);
+	}
+
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	[SecurityCritical]
+	internal static unsafe void __ehvec_dtor(void* ptr, ulong size, int count, 
+		delegate*<void*, void> destructor)
+	{
+		// The cast to ulong selects the ulong overload instead of recursing into this one. Count
+		// must be non-negative, because -1 would widen to 18446744073709551615.
+		__ehvec_dtor(ptr, size, (ulong)count, destructor);
+	}
+
+	internal static void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException)
+	{
+		// nestedException is null when the cleanup failure was not an Exception.
+		throw new ModuleLoadExceptionHandlerException(
+			"A nested exception occurred after the primary exception that caused the " +
+			"C++ module to fail to load.\n", innerException, nestedException);
+	}
+
+	internal static void ThrowModuleLoadException(string errorMessage)
+	{
+		throw new ModuleLoadException(errorMessage);
+	}
+
+	internal static void ThrowModuleLoadException(string errorMessage, Exception innerException)
+	{
+		throw new ModuleLoadException(errorMessage, innerException);
+	}
+
+	internal static void RegisterModuleUninitializer(EventHandler handler)
+	{
+		ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool __scrt_is_safe_for_managed_code()
+	{
+		int num;
+		// Reasons 0 and 1 are DllMain's process detach and attach, when the loader lock is held
+		// and managed code must not run. The comparison is unsigned, and every larger value counts
+		// as allowed.
+		if (__scrt_native_dllmain_reason <= 1U)
+			num = 0;
+		else
+			num = 1;
+		return num != 0;
+	}
+
+	[SecuritySafeCritical]
+	internal static unsafe int KeepAliveCallback(void* cookie)
+	{
+		GC.KeepAlive(int.MaxValue);
+		// This always returns 0, and the cookie is not read.
+		return 0;
+	}
+
+	[SecuritySafeCritical]
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsNativeInitializationNeeded()
+	{
+		int num;
+		// && binds tighter than ||. The result is true when vx() holds and pr is clear, or when
+		// vy() holds, px is clear and native startup is still uninitialized.
+		if (vx() && !pr || vy() && !px && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)
+			num = 1;
+		else
+			num = 0;
+		return (byte)num != 0;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsInitialized()
+	{
+		return pp;
+	}
+
+	internal static void ResetAppDomainInitialized()
+	{
+		appDomainInitialized = 0;
+	}
+
+	internal static void ResetExitHandlerEntered()
+	{
+		exitHandlerEntered = 0;
+	}
+
+	internal static void ResetPerDomainInitialized()
+	{
+		perDomainInitialized = false;
+	}
+
+	internal static void ResetDomainProgress()
+	{
+		domainProgress = Progress.Null;
+	}
+
+	internal static void ResetNativeProgress()
+	{
+		nativeProgress = Progress.Null;
+	}
+
+	internal static void ResetVtableProgress()
+	{
+		vtableProgress = Progress.Null;
+	}
+
+	internal static void ResetProcessProgress()
+	{
+		processProgress = Progress.Null;
+	}
+
+	[SecuritySafeCritical]
+	internal static unsafe void InitializeDefaultDomain(LanguageSupport* handleCookie)
+	{
+		// The message is set before wb runs, so a failure inside wb reports this stage.
+		SetHandleString((go*)handleCookie, 
+			"The C++ module failed to load while attempting to initialize the " +
+			"default appdomain.\n");
+		wb();
+	}
+
+	[DebuggerStepThrough]
+	[SecurityCritical]
+	internal static unsafe void RegisterUninitializer(LanguageSupport* handleCookie)
+	{
+		// The message is set before registering, so a failure during registration reports this
+		// stage.
+		SetHandleString((go*)handleCookie, "The C++ module failed to load during registration for the " +
+			"unload events.\n");
+		RegisterModuleUninitializer(OnDomainUnload);
+	}
+
+	[SecurityCritical]
+	internal static void RunAppExitCallbacks()
+	{
+		_app_exit_callback();
+	}
+
+	[SecurityCritical]
+	internal static unsafe int NativeExitCallback(void* cookie)
+	{
+		_exit_callback();
+		// Clearing pr and px and resetting the startup state re-arms the conditions that
+		// IsNativeInitializationNeeded tests.
+		pr = false;
+		if (pu)
+		{
+			// _cexit runs only while pu is set. pu is cleared afterwards, so a repeated callback
+			// does not run it a second time.
+			_cexit();
+			__scrt_current_native_startup_state = 
+				__scrt_native_startup_state.uninitialized;
+			pu = false;
+		}
+		px = false;
+		return 0;
+	}
+
+	[PrePrepareMethod]
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	[SecurityCritical]
+	internal static void OnDomainUnload(object A_0, EventArgs A_1)
+	{
+		// This runs at most once per domain, because only the first caller gets past the Exchange.
+		// Nothing happens if the domain never finished initializing.
+		if (appDomainInitialized == 0 || Interlocked.Exchange(ref exitHandlerEntered, 1) != 0)
+			return;
+		// The decrement happens before the callbacks run. ws runs only for the caller whose
+		// decrement brought ps to exactly zero, and it is skipped if the callbacks throw.
+		bool flag = Interlocked.Decrement(ref ps) == 0;
+		RunAppExitCallbacks();
+		if (!flag)
+			return;
+		ws();
+	}
+
+	[DebuggerStepThrough]
+	[SecurityCritical]
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	internal static unsafe void CleanupOnFailure(LanguageSupport* handleCookie, Exception innerException)
+	{
+		try
+		{
+			// This uses the same order as OnDomainUnload. It is reached only when Initialize
+			// failed after raising ps.
+			bool flag = Interlocked.Decrement(ref ps) == 0;
+			RunAppExitCallbacks();
+			if (!flag)
+				return;
+			ws();
+		}
+		catch (Exception ex)
+		{
+			// A failure during cleanup is wrapped with the original load failure as the inner
+			// exception, so the first cause is not lost.
+			ThrowNestedModuleLoadException(innerException, ex);
+		}
+		catch
+		{
+			// A cleanup throw that is not an Exception has no object to pass, so the nested slot
+			// is null.
+			ThrowNestedModuleLoadException(innerException, null);
+		}
+	}
+
+	[SecurityCritical]
+	internal static unsafe LanguageSupport* ConstructLanguageSupport(LanguageSupport* p0)
+	{
+		AllocHandle((go*)p0);
+		return p0;
+	}
+
+	[SecurityCritical]
+	internal static unsafe void DestroyLanguageSupport(LanguageSupport* p0)
+	{
+		FreeHandle((go*)p0);
+	}
+
+	[DebuggerStepThrough]
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	[SecurityCritical]
+	internal static unsafe void Initialize(LanguageSupport* handleCookie)
+	{
+		bool flag = false;
+		RuntimeHelpers.PrepareConstrainedRegions();
+		try
+		{
+			// This is the fallback message. InitializeDefaultDomain and RegisterUninitializer
+			// overwrite it before doing their own work, so a failure reports the stage that was
+			// running.
+			SetHandleString((go*)handleCookie, "The C++ module failed to load.\n");
+			RuntimeHelpers.PrepareConstrainedRegions();
+			try
+			{
+			}
+			finally
+			{
+				// The increment and the flag are set inside the finally block of a constrained
+				// region, so a thread abort cannot fall between them. The flag is therefore true
+				// exactly when ps was raised, and the decrement in CleanupOnFailure pairs with it.
+				Interlocked.Increment(ref ps);
+				flag = true;
+			}
+			wp(handleCookie);
+		}
+		catch (Exception ex)
+		{
+			// Cleanup runs only if ps was raised, since decrementing without a matching increment
+			// would unbalance the count. The thrown exception carries the handle string, which
+			// names the last stage that set a message.
+			if (flag)
+				CleanupOnFailure(handleCookie, ex);
+			ThrowModuleLoadException(GetHandleString((go*)handleCookie), ex);
+		}
+		catch
+		{
+			// A bare catch also handles throws that are not an Exception, such as from native
+			// code, so no inner exception can be attached.
+			if (flag)
+				CleanupOnFailure(handleCookie, null);
+			ThrowModuleLoadException(GetHandleString((go*)handleCookie), (Exception)null);
+		}
+	}
+
+	[SecuritySafeCritical]
+	internal static unsafe string GetHandleString(go* handleCookie)
+	{
+		// The cookie's first pointer-sized word holds the GCHandle as an IntPtr. FreeHandle zeroes
+		// that word, and GCHandle.FromIntPtr throws on zero, so neither Get nor Set may follow
+		// FreeHandle.
+		IntPtr ptr = (IntPtr)(long)*(uint**)handleCookie;
+		return (string)GCHandle.FromIntPtr(ptr).Target;
+	}
+
+	[SecurityCritical]
+	[DebuggerStepThrough]
+	internal static unsafe go* SetHandleString(go* p0, string p1)
+	{
+		IntPtr ptr = (IntPtr)(long)*(uint**)p0;
+		GCHandle handle = GCHandle.FromIntPtr(ptr);
+		handle.Target = p1;
+		return p0;
+	}
+
+	[SecurityCritical]
+	[DebuggerStepThrough]
+	internal static unsafe void FreeHandle(go* p0)
+	{
+		IntPtr ptr = (IntPtr)(long)*(uint**)p0;
+		// Zeroing the slot after Free makes any later lookup throw instead of resolving a freed
+		// handle.
+		GCHandle.FromIntPtr(ptr).Free();
+		*(uint**)p0 = null;
+	}
+
+	[SecuritySafeCritical]
+	[DebuggerStepThrough]
+	internal static unsafe go* AllocHandle(go* p0)
+	{
+		// The handle is allocated with a null target, and SetHandleString fills it in later. It is
+		// a normal handle, not a pinned one: the string stays alive without its address being
+		// fixed.
+		IntPtr ptr = GCHandle.ToIntPtr(GCHandle.Alloc(null));
+		*(uint**)p0 = (uint*)ptr.ToPointer();
+		return p0;
+	}
+
+	[DebuggerStepThrough]
+	[SecurityCritical]
+	internal static unsafe ValueType GetLockHandle()
+	{
+		// When no handle is stored, this returns null rather than a default GCHandle. Otherwise
+		// the GCHandle is returned boxed.
+		if (lockHandle == null)
+			return null;
+		IntPtr ptr = (IntPtr)(long)lockHandle;
+		return GCHandle.FromIntPtr(ptr);
+	}
+
+	[SecurityCritical]
+	[DebuggerStepThrough]
+	internal static unsafe void SetLockObject(object value)
+	{
+		lockHandle = null;
+		xe(value);
+	}
+
+	[DebuggerStepThrough]
+	[return: MarshalAs(UnmanagedType.U1)]
+	[SecurityCritical]
+	internal static bool IsLockInitialized()
+	{
+		int num;
+		if (xf() == null)
+			num = 0;
+		else
+			num = 1;
+		return (byte)num != 0;
+	}
+
+	[SecurityCritical]
+	[DebuggerStepThrough]
+	internal static void AddLockReference()
+	{
+		if (!IsLockInitialized())
+		{
+			// The first reference creates a new lock object. The count restarts at zero so that it
+			// ends at 1.
+			SetLockObject(new object());
+			lockCount = 0;
+		}
+		lockCount = lockCount + 1;
+	}
+
+	[DebuggerStepThrough]
+	[SecurityCritical]
+	internal static void RemoveLockReference()
+	{
+		// Each call must pair with an earlier AddLockReference. xg runs only when the count
+		// returns to exactly zero.
+		lockCount = lockCount + -1;
+		if (lockCount != 0)
+			return;
+		xg();
+	}
+
+	[SecurityCritical]
+	[DebuggerStepThrough]
+	internal static void EnterLock()
+	{
+		System.Threading.Monitor.Enter(xf());
+	}
+
+	[DebuggerStepThrough]
+	[SecurityCritical]
+	internal static void ExitLock()
+	{
+		System.Threading.Monitor.Exit(xf());
+	}
+
+	[SecurityCritical]
+	[DebuggerStepThrough]
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool TryEnterLock()
+	{
+		bool flag = false;
+		// This returns false without locking when no lock exists. Call TryExitLock only after
+		// TryEnterLock returned true, because Monitor.Exit throws SynchronizationLockException on
+		// a thread that does not hold the lock.
+		if (IsLockInitialized())
+		{
+			EnterLock();
+			flag = true;
+		}
+		return flag;
+	}
+
+	[SecurityCritical]
+	[DebuggerStepThrough]
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool TryExitLock()
+	{
+		bool flag = false;
+		if (IsLockInitialized())
+		{
+			ExitLock();
+			flag = true;
+		}
+		return flag;
+	}
+
+	[DebuggerStepThrough]
+	[SecurityCritical]
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool InitializeLock()
+	{
+		AddLockReference();
+		return IsLockInitialized();
+	}
+
+	[DebuggerStepThrough]
+	[SecurityCritical]
+	internal static void ReleaseLock()
+	{
+		RemoveLockReference();
+	}
+
+	[DebuggerStepThrough]
+	[SecurityCritical]
+	internal static unsafe int _initatexit_m()
+	{
+		bool flag = true;
+		int num = 0;
+		// This returns 1 only when the lock is initialized. When it returns 0, the list fields are
+		// left as they were.
+		if (InitializeLock() == flag)
+		{
+			IntPtr ptr = Marshal.AllocHGlobal(256);
+			rr = (delegate*<void>*)EncodePointer(ptr.ToPointer());
+			rv = rr;
+			// At 8 bytes per pointer, 256 bytes hold 32 slots. Begin equal to end marks an empty
+			// list. Both pointers are stored encoded and must go through DecodePointer before they
+			// are dereferenced.
+			rs = 32UL;
+			num = 1;
+		}
+		return num;
+	}
+
+	[SecurityCritical]
+	[DebuggerStepThrough]
+	internal static unsafe int _initatexit_app_domain()
+	{
+		bool flag = true;
+		if (InitializeLock() == flag)
+		{
+			IntPtr ptr = Marshal.AllocHGlobal(256);
+			// This uses the same layout as _initatexit_m: 256 bytes, 32 slots of 8 bytes, stored
+			// encoded.
+			__onexitbegin_app_domain = (delegate*<void>*)EncodePointer(ptr.ToPointer());
+			__onexitend_app_domain = __onexitbegin_app_domain;
+			__exit_list_size_app_domain = 32UL;
+		}
+		// This returns 1 even when the lock is not initialized, in which case the list fields are
+		// left as they were. _initatexit_m returns 0 in the same situation.
+		return 1;
+	}
+
+	[DebuggerStepThrough]
+	internal static ModuleHandle GetThisModuleHandle()
+	{
+		return typeof(ThisModule).Module.ModuleHandle;
+	}
+
+	[SecurityCritical]
+	[DebuggerStepThrough]
+	internal static unsafe delegate*<void*> ResolveMethodToken(delegate*<void*> methodToken)
+	{
+		ModuleHandle moduleHandle = GetThisModuleHandle();
+		// The argument carries a metadata token, not a callable address. Only its low 32 bits are
+		// used, and it is resolved against this module, so the token must come from this module.
+		RuntimeMethodHandle index = moduleHandle.ResolveMethodHandle((int)(long)methodToken);
+		IntPtr functionPointer = index.GetFunctionPointer();
+		return (delegate*<void*>)functionPointer.ToPointer();
+	}
+}
