@@ -279,6 +279,20 @@ namespace RadZen.DCMQ.App.Components.QueueStatus
 		}
 
 		/// <summary>
+		/// Re-reads the queue status from the engine and re-renders the card.
+		/// </summary>
+		/// <returns>The task to wait on.</returns>
+		public async Task OnRefreshCommand()
+		{
+			if (QueueDefinition != null)
+			{
+				queueStatus = Engine.GetOutboundQueueStatus(QueueDefinition.QueueID);
+			}
+
+			await InvokeAsync(StateHasChanged);
+		}
+
+		/// <summary>
 		/// Routes to manage queue page.
 		/// </summary>
 		private void ManageQueue()

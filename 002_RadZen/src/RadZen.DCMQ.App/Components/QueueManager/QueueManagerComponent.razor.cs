@@ -338,7 +338,7 @@ public partial class QueueManagerComponent
 		{
 			try
 			{
-				Engine.PauseQueueProcessor(QueueID, true);
+				Engine.PauseQueueProcessor(QueueID, !currentQueueStatus!.IsPaused);
 				await Refresh();
 			}
 			catch(Exception exception)

@@ -11,7 +11,7 @@ using Outrage.Patternfly.Components.Utilities;
 
 namespace RadZen.DCMQ.App.Components.QueueStatus; 
 
-public class QueueStatusComponent : Common.UI.Components.RadzenComponentBase {
+public class QueueStatusComponent : RadZen.Common.UI.Components.RadzenComponentBase {
     private IEnumerable<Models.QueueDefinitionModel>? queueDefinitions;
     private Models.QueueEntryCountModel? orphanEntryCount;
     private ConfirmDeleteQueueModal? confirmDeleteQueueModal;
@@ -157,7 +157,7 @@ public class QueueStatusComponent : Common.UI.Components.RadzenComponentBase {
         // The card is located after the re-render so its parameters reflect the refreshed
         // definition before it is asked to refresh itself.
         var queueComponents = FindAllDescendants<QueueStatusCard>();
-		var comp = queueComponents.SingleOrDefault(r=>r.QueueID == message.QueueDefinition.QueueID);
+		var comp = queueComponents.SingleOrDefault(r=>r.QueueDefinition?.QueueID == message.QueueID);
 		if (comp != null) {
             await comp.OnRefreshCommand();
         }
