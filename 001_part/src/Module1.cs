@@ -57,402 +57,402 @@ internal partial class Module1
 	[SecurityCritical]
 	public static extern unsafe void* EncodePointer(void* _Ptr);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("dcmqnative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern void _invalid_parameter_noinfo_noreturn();
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe void opj_set_default_decoder_parameters(opj_dparameters* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe opj_dinfo* opj_create_decompress(CODEC_FORMAT p0);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int cio_tell(opj_cio* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe opj_image* opj_image_create(int p0, 
 		opj_image_comptparm* p1, COLOR_SPACE p2);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe opj_event_mgr* opj_set_event_mgr(opj_common_struct* p0, 
 		opj_event_mgr* p1, void* p2);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe void opj_setup_encoder(opj_cinfo* p0, 
 		opj_cparameters* p1, opj_image* p2);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative", EntryPoint = "opj1_decode"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe opj_image* opj_decode(opj_dinfo* p0, opj_cio* p1);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void opj_setup_decoder(opj_dinfo* p0, 
 		opj_dparameters* p1);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe int opj_encode(opj_cinfo* p0, opj_cio* p1, 
 		opj_image* p2, sbyte* p3);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void opj_cio_close(opj_cio* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("dcmqnative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void __ExceptionPtrDestroy(void* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe void delete(void* p0, ulong p1);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe void opj_image_destroy(opj_image* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("dcmqnative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void __std_exception_copy(__std_exception_data* p0, 
 		__std_exception_data* p1);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe void opj_destroy_compress(opj_cinfo* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe void opj_destroy_decompress(opj_dinfo* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("dcmqnative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void __ExceptionPtrCopy(void* p0, void* p1);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* @new(ulong p0);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe opj_cinfo* opj_create_compress(CODEC_FORMAT p0);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe opj_cio* opj_cio_open(opj_common_struct* p0, byte* p1, 
 		int p2);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void DeallocateBytes(void* p0, ulong p1);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("dcmqnative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void __std_exception_destroy(__std_exception_data* p0);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("libcharls.so.2"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe charls.ApiResult JpegLsDecode(void* p0, ulong p1, 
 		void* p2, ulong p3, JlsParameters* p4, sbyte* p5);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("libcharls.so.2"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe charls.ApiResult JpegLsEncode(void* p0, ulong p1, 
 		ulong* p2, void* p3, ulong p4, JlsParameters* p5, sbyte* p6);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe int jpeg12_resync_to_restart(jpeg_decompress_struct* p0, 
 		int p1);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe jpeg_error_mgr* jpeg12_std_error(jpeg_error_mgr* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe int jpeg12_read_header(jpeg_decompress_struct* p0, 
 		int p1);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void jpeg12_simple_lossless(jpeg_compress_struct* p0, 
 		int p1, int p2);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void jpeg12_set_defaults(jpeg_compress_struct* p0);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void jpeg12_start_compress(jpeg_compress_struct* p0, 
 		int p1);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe void jpeg12_CreateDecompress(jpeg_decompress_struct* p0, 
 		int p1, ulong p2);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe void jpeg12_destroy_compress(jpeg_compress_struct* p0);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int jpeg12_start_decompress(jpeg_decompress_struct* p0);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void jpeg12_finish_compress(jpeg_compress_struct* p0);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void jpeg12_set_quality(jpeg_compress_struct* p0, 
 		int p1, int p2);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void jpeg12_CreateCompress(jpeg_compress_struct* p0, 
 		int p1, ulong p2);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void jpeg12_calc_output_dimensions(
 		jpeg_decompress_struct* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe void jpeg12_set_colorspace(jpeg_compress_struct* p0, 
 		J_COLOR_SPACE p1);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe void jpeg12_simple_progression(jpeg_compress_struct* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe uint jpeg12_read_scanlines(jpeg_decompress_struct* p0, 
 		short** p1, uint p2);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe uint jpeg12_write_scanlines(jpeg_compress_struct* p0, 
 		short** p1, uint p2);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe void jpeg12_destroy_decompress(
 		jpeg_decompress_struct* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe void jpeg16_calc_output_dimensions(
 		jpeg_decompress_struct* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe int jpeg16_start_decompress(jpeg_decompress_struct* p0);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void jpeg16_simple_progression(jpeg_compress_struct* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe uint jpeg16_write_scanlines(jpeg_compress_struct* p0, 
 		ushort** p1, uint p2);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe void jpeg16_set_defaults(jpeg_compress_struct* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe void jpeg16_destroy_decompress(
 		jpeg_decompress_struct* p0);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe uint jpeg16_read_scanlines(jpeg_decompress_struct* p0, 
 		ushort** p1, uint p2);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void jpeg16_start_compress(jpeg_compress_struct* p0, 
 		int p1);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe void jpeg16_finish_compress(jpeg_compress_struct* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe void jpeg16_set_quality(jpeg_compress_struct* p0, 
 		int p1, int p2);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void jpeg16_set_colorspace(jpeg_compress_struct* p0, 
 		J_COLOR_SPACE p1);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void jpeg16_destroy_compress(jpeg_compress_struct* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe jpeg_error_mgr* jpeg16_std_error(jpeg_error_mgr* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe void jpeg16_CreateDecompress(jpeg_decompress_struct* p0, 
 		int p1, ulong p2);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe int jpeg16_read_header(jpeg_decompress_struct* p0, 
 		int p1);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe void jpeg16_simple_lossless(jpeg_compress_struct* p0, 
 		int p1, int p2);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void jpeg16_CreateCompress(jpeg_compress_struct* p0, 
 		int p1, ulong p2);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe int jpeg16_resync_to_restart(jpeg_decompress_struct* p0, 
 		int p1);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe jpeg_error_mgr* jpeg8_std_error(jpeg_error_mgr* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe void jpeg8_CreateDecompress(jpeg_decompress_struct* p0, 
 		int p1, ulong p2);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void jpeg8_calc_output_dimensions(
 		jpeg_decompress_struct* p0);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void jpeg8_destroy_decompress(jpeg_decompress_struct* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe int jpeg8_read_header(jpeg_decompress_struct* p0, 
 		int p1);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe int jpeg8_start_decompress(jpeg_decompress_struct* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe void jpeg8_set_defaults(jpeg_compress_struct* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe void jpeg8_set_quality(jpeg_compress_struct* p0, 
 		int p1, int p2);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe uint jpeg8_write_scanlines(jpeg_compress_struct* p0, 
 		byte** p1, uint p2);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void jpeg8_start_compress(jpeg_compress_struct* p0, 
 		int p1);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void jpeg8_finish_compress(jpeg_compress_struct* p0);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void jpeg8_CreateCompress(jpeg_compress_struct* p0, 
 		int p1, ulong p2);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void jpeg8_destroy_compress(jpeg_compress_struct* p0);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe uint jpeg8_read_scanlines(jpeg_decompress_struct* p0, 
 		byte** p1, uint p2);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void jpeg8_set_colorspace(jpeg_compress_struct* p0, 
 		J_COLOR_SPACE p1);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void jpeg8_simple_lossless(jpeg_compress_struct* p0, 
 		int p1, int p2);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe int jpeg8_resync_to_restart(jpeg_decompress_struct* p0, 
 		int p1);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void jpeg8_simple_progression(jpeg_compress_struct* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("dcmqnative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("dcmqnative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern void terminate();
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* _getFiberPtrId();
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void _cexit();
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void Sleep(uint p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("dcmqnative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void abort();
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern void __security_init_cookie();
 
 	internal static unsafe void* @new(ulong _Size, void* _Where)

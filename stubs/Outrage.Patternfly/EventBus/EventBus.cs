@@ -1,0 +1,36 @@
+// Stand-in for the Outrage event bus: in-process publish/subscribe by message type.
+namespace Outrage.EventBus;
+
+public class EventContext { }
+
+public interface IEventBus
+{
+	Task PublishAsync<T>(T message);
+	IDisposable Subscribe<T>(Func<EventContext, T, Task> handler);
+}
+
+public class EventBus : IEventBus
+{
+	readonly List<(Type Type, Func<EventContext, object, Task> Handler)> subscriptions = new();
+
+	public async Task PublishAsync<T>(T message)
+	{
+		Func<EventContext, object, Task>[] handlers;
+		lock (subscriptions) handlers = subscriptions.Where(s => s.Type.IsInstanceOfType(message)).Select(s => s.Handler).ToArray();
+		// One failing subscriber (e.g. of a closed browser session) must not stop the others.
+		foreach (var handler in handlers)
+			try { await handler(new EventContext(), message!); } catch { }
+	}
+
+	public IDisposable Subscribe<T>(Func<EventContext, T, Task> handler)
+	{
+		(Type, Func<EventContext, object, Task>) entry = (typeof(T), (c, m) => handler(c, (T)m));
+		lock (subscriptions) subscriptions.Add(entry);
+		return new Subscription(() => { lock (subscriptions) subscriptions.Remove(entry); });
+	}
+
+	sealed class Subscription(Action dispose) : IDisposable
+	{
+		public void Dispose() => dispose();
+	}
+}
