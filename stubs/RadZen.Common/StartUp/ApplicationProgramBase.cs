@@ -66,7 +66,9 @@ public abstract class ApplicationProgramBase
 			control.ParseArguments<ServiceControlOptions>(args).WithParsed(o => ApplicationServiceControlOptions = o.Actions.Any() ? o : null);
 		using var parser = new Parser(s => { s.HelpWriter = isVerb ? Console.Error : null; s.IgnoreUnknownArguments = !isVerb; });
 		// Options without a long name are named after their property: accept the kebab-case form too (--to-connection-string).
-		return parser.ParseArguments(isVerb ? args.Select(a => Regex.Replace(a, "^--[^=]*", m => m.Value[..2] + m.Value[2..].Replace("-", ""))) : args, verbs);
+		var result = parser.ParseArguments(isVerb ? args.Select(a => Regex.Replace(a, "^--[^=]*", m => m.Value[..2] + m.Value[2..].Replace("-", ""))) : args, verbs);
+		// A verb that does not parse has had its help written: end here instead of starting the service.
+		return isVerb ? result.WithNotParsed(_ => Environment.Exit(1)) : result;
 	}
 
 	protected static void ExecuteServiceControlAction()

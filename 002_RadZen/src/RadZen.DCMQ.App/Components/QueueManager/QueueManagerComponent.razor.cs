@@ -176,6 +176,7 @@ public partial class QueueManagerComponent
 	private void AutoRefreshIntervalSelected(int value)
 	{
 		autoRefreshInterval = value;
+		CancelAllPolling();
 
 		if (autoRefreshInterval > 0)
 		{

@@ -55,6 +55,7 @@ namespace RadZen.DCMQ.App.Components.RoutingRules
 			Subscribe<RoutingRuleUpdatedMessage>(HandleRoutingRuleUpdatedMessage);
 			Subscribe<RoutingRuleDeletedMessage>(HandleRoutingRuleDeletedMessage);
 			Subscribe<QueueConfigurationUpdatedMessage>(HandleQueueConfigurationUpdatedMessage);
+			Subscribe<QueueDeletedMessage>((c, m) => HandleQueueConfigurationUpdatedMessage(c, null!));
 
 			await base.OnInitializedAsync();
 		}
@@ -88,9 +89,9 @@ namespace RadZen.DCMQ.App.Components.RoutingRules
 			{
 				try
 				{
-					// The poll assigns rules without calling StateHasChanged, so the table shows
-					// the new list on the next render.
+					// The poll may finish after the first render, so it re-renders the card.
 					rules = await RuleManager.ListRoutingRules();
+					await InvokeAsync(StateHasChanged);
 				} catch(Exception)
 				{
 					// A failed load ends this loop instead of retrying, and the change notices
