@@ -11,7 +11,7 @@ namespace RadZen.DCMQ.App.Tests;
 [Collection("app")]
 public class ProgramTests
 {
-	static Task Main(params string[] args) =>
+	static Task RunMain(params string[] args) =>
 		(Task)typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [args])!;
 
 	[Fact]
@@ -24,7 +24,7 @@ public class ProgramTests
 		using (var db = new ApplicationDbContext(new DbContextOptionsBuilder<ApplicationDbContext>().UseNpgsql(target).Options, null!))
 			db.Database.EnsureDeleted();
 
-		var run = Main("migrate", "--from-connection-string", $"Filename={liteFile}", "--to-connection-string", target);
+		var run = RunMain("migrate", "--from-connection-string", $"Filename={liteFile}", "--to-connection-string", target);
 		Assert.Same(run, await Task.WhenAny(run, Task.Delay(60000)));
 
 		using (var db = new ApplicationDbContext(new DbContextOptionsBuilder<ApplicationDbContext>().UseNpgsql(target).Options, null!))
@@ -39,7 +39,7 @@ public class ProgramTests
 		Console.SetOut(output);
 		try
 		{
-			var run = Main("--install");
+			var run = RunMain("--install");
 			Assert.Same(run, await Task.WhenAny(run, Task.Delay(30000)));
 		}
 		finally { Console.SetOut(console); }

@@ -138,7 +138,7 @@ public class QueueStatusComponent : RadZen.Common.UI.Components.RadzenComponentB
 		if(queueDefinitions != null && queueConfigurationModal != null) {
 			// SingleOrDefault throws if two definitions share the same QueueID, so IDs are
 			// expected to be unique.
-			var def = await Engine.GetQueueDefinition(message.QueueID); // a copy: a cancelled edit leaves the card alone
+			var def = queueDefinitions.SingleOrDefault(r => r.QueueID == message.QueueID);
 			if(def != null) {
 				await queueConfigurationModal.EditAsync(def);
 			} else {

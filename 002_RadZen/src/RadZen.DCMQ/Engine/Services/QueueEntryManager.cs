@@ -23,7 +23,6 @@ public class QueueEntryManager(DbContextOptions<ApplicationDbContext> options, I
 		if (statuses?.Length > 0)
 		{
 			var wanted = statuses.Select(s => s.ToLower()).ToList();
-			if (wanted.Contains("queued")) wanted.Add("inprogress"); // "Active entries"
 			query = query.Where(e => wanted.Contains(e.Status.ToLower()));
 		}
 		if (!string.IsNullOrWhiteSpace(search))
