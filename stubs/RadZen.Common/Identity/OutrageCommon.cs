@@ -1,8 +1,6 @@
-// Stand-in for the Outrage.Common libraries: CORS options and set-up, bearer token generation, and the product info model.
-using System.Security.Claims;
+// Stand-in for the Outrage.Common libraries: CORS options and set-up, the bearer token handler types, and the product info model.
 using Microsoft.AspNetCore.Builder;
 using Outrage.Common.Models.OptionModels;
-using RadZen.Common.SecureTokens;
 using RadZen.Common.SecureTokens.OptionModels;
 
 namespace Outrage.Common.Models.OptionModels
@@ -34,29 +32,14 @@ namespace Outrage.Common.Middleware.Tokens
 {
 	public class BearerTokenOptions : SecureTokenOptions { }
 
-	public interface IGenerationHandler
-	{
-		SecureToken Generate(IEnumerable<Claim> claims);
-	}
+	// Registered by Startup; no job of this program asks them for bearer tokens.
+	public interface IGenerationHandler { }
 
-	public class JwtBearerGenerationHandler(Microsoft.Extensions.Options.IOptions<BearerTokenOptions> options) : IGenerationHandler
-	{
-		public SecureToken Generate(IEnumerable<Claim> claims) =>
-			new SecureTokenService(options.Value).IssueToken(claims.GroupBy(c => c.Type).ToDictionary(g => g.Key, g => g.First().Value));
-	}
+	public class JwtBearerGenerationHandler : IGenerationHandler { }
 
-	public interface ITokenClaimHandler
-	{
-		IEnumerable<Claim> GetClaims(ClaimsPrincipal user);
-	}
+	public interface ITokenClaimHandler { }
 
-	// Only Administrators get the role claim in their bearer token.
-	public class AdminTokenClaimHandler : ITokenClaimHandler
-	{
-		public IEnumerable<Claim> GetClaims(ClaimsPrincipal user) => user.IsInRole("Administrator")
-			? [new Claim(ClaimTypes.Name, user.Identity!.Name!), new Claim(ClaimTypes.Role, "Administrator")]
-			: [];
-	}
+	public class AdminTokenClaimHandler : ITokenClaimHandler { }
 }
 
 namespace RadZen.Common.Models
