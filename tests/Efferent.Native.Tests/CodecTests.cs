@@ -70,6 +70,15 @@ public unsafe class CodecTests
 		Assert.Equal(Enumerable.Range(0, 64).Select(i => (byte)((i % 8 * 31 + i / 8 * 7) & 255)), pixels);
 	}
 
+	[Fact]
+	public void Jpeg2000WithSubsampledComponentsIsRefused()
+	{
+		// 4x4, 3 components of 8 bits, components 1 and 2 subsampled 2x2: opj_compress -F 4,4,3,8,u@1x1:2x2:2x2.
+		const string subsampled = "/0//UQAvAAAAAAAEAAAABAAAAAAAAAAAAAAABAAAAAQAAAAAAAAAAAADBwEBBwICBwIC/1IADAAAAAEAAAQEAAH/XAAEQED/ZAAlAAFDcmVhdGVkIGJ5IE9wZW5KUEVHIHZlcnNpb24gMi41LjD/kAAKAAAAAAAvAAH/k9+AeBIL019LkyB9uew7whXAN8PnCAZIfbPPtBQB0p0oz//Z";
+		var e = Assert.Throws<DicomCodecException>(() => Decode(DicomTransferSyntax.JPEG2000Lossless, Convert.FromBase64String(subsampled), 4, samples: 3));
+		Assert.Contains("subsampled", e.Message);
+	}
+
 	[Theory]
 	[InlineData("1.2.840.10008.1.2.4.50", 8, "Not a JPEG file")]
 	[InlineData("1.2.840.10008.1.2.4.51", 12, "No 12-bit JPEG")]

@@ -32,11 +32,16 @@ public class ComponentTests : BunitContext
 		Services.AddApplicationDatabaseServices(configuration, NullLoggerFactory.Instance);
 		Services.AddApplicationEngineServices(configuration);
 		Services.AddApplicationSharedServices(configuration);
-		var auth = AddAuthorization();
+		SignInAsAdministrator(this);
+		WithDb(db => { db.Database.EnsureDeleted(); return db.Database.EnsureCreated(); });
+	}
+
+	static void SignInAsAdministrator(BunitContext context)
+	{
+		var auth = context.AddAuthorization();
 		auth.SetAuthorized("admin@dcmq.local");
 		auth.SetRoles("Administrator");
 		auth.SetPolicies("QueueConfigurationAccessPolicy", "QueueManagementAccessPolicy", "RoutingRuleManagementPolicy");
-		WithDb(db => { db.Database.EnsureDeleted(); return db.Database.EnsureCreated(); });
 	}
 
 	IDCMQEngine Engine => Services.GetRequiredService<IDCMQEngine>();
@@ -91,6 +96,23 @@ public class ComponentTests : BunitContext
 		cut.WaitForAssertion(() => Assert.DoesNotContain("CT out", cut.Markup));
 		Assert.Empty(await Engine.ListQueueDefinitions());
 		Assert.Equal(1, WithDb(db => db.Set<QueueEntryModel>().Count()));
+	}
+
+	[Fact]
+	public async Task ACogClickOpensTheConfigurationInItsOwnSessionOnly()
+	{
+		await AddQueue("CT out");
+		// A second browser session: its own service scope over the same application services.
+		using var scope = Services.CreateScope();
+		using var other = new BunitContext();
+		other.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+		SignInAsAdministrator(other);
+		var second = other.Render<QueueStatusComponent>();
+		second.WaitForAssertion(() => Assert.Contains("CT out", second.Markup));
+		var first = Render<QueueStatusComponent>();
+		Click(first, "Configure this queue");
+		first.WaitForAssertion(() => Assert.Contains("Performance", first.Markup));
+		Assert.DoesNotContain("Performance", second.Markup);
 	}
 
 	[Fact]

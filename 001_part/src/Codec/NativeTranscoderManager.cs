@@ -210,6 +210,9 @@ internal sealed unsafe record Jpeg2000Codec(DicomTransferSyntax TransferSyntax) 
 					throw new DicomCodecException($"JPEG 2000: the codestream could not be decoded (read {position} of {frame.Length} bytes)");
 			}
 			int samples = (int)image->numcomps, bytes = (info.BitsAllocated + 7) / 8, count = (int)(image->comps->w * image->comps->h);
+			for (int c = 1; c < samples; c++)
+				if (image->comps[c].w != image->comps->w || image->comps[c].h != image->comps->h)
+					throw new DicomCodecException("JPEG 2000: subsampled components are not supported");
 			var pixels = new byte[count * samples * bytes];
 			for (int c = 0; c < samples; c++)
 				for (int i = 0; i < count; i++)

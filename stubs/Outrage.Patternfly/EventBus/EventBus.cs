@@ -17,9 +17,8 @@ public class EventBus : IEventBus
 	{
 		Func<EventContext, object, Task>[] handlers;
 		lock (subscriptions) handlers = subscriptions.Where(s => s.Type.IsInstanceOfType(message)).Select(s => s.Handler).ToArray();
-		// One failing subscriber (e.g. of a closed browser session) must not stop the others.
 		foreach (var handler in handlers)
-			try { await handler(new EventContext(), message!); } catch { }
+			await handler(new EventContext(), message!);
 	}
 
 	public IDisposable Subscribe<T>(Func<EventContext, T, Task> handler)

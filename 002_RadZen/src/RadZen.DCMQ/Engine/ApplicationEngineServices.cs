@@ -13,7 +13,7 @@ public static class ApplicationEngineServices
 		.AddSingleton<IDCMQEngine, DCMQEngine>();
 
 	public static IServiceCollection AddApplicationSharedServices(this IServiceCollection services, IConfiguration configuration) => services
-		.AddSingleton<Outrage.EventBus.IEventBus, Outrage.EventBus.EventBus>()
+		.AddScoped<Outrage.EventBus.IEventBus, Outrage.EventBus.EventBus>()
 		.AddSingleton<RadZen.Common.Storage.IStorageServiceManager, RadZen.Common.Storage.StorageServiceManager>()
 		.Configure<RadZen.Common.Models.ProductInfoModel>(configuration.GetSection("ProductInfo"));
 }
