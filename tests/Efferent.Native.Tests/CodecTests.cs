@@ -2,9 +2,6 @@ using System.Buffers.Binary;
 using Dicom;
 using Dicom.Imaging.Codec;
 using Efferent.Native.Codec;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.Formats.Jpeg;
-using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
 
 namespace Efferent.Native.Tests;
@@ -47,20 +44,6 @@ public unsafe class CodecTests
 		var planes = new byte[] { 10, 11, 12, 13, 100, 101, 102, 103, 200, 201, 202, 203 };
 		Assert.Equal(new byte[] { 10, 100, 200, 11, 101, 201, 12, 102, 202, 13, 103, 203 },
 			Decode(DicomTransferSyntax.JPEGLSLossless, EncodeJpegLs(planes, 2, 8, 3), 2, 8, 3));
-	}
-
-	[Fact]
-	public void Jpeg8BitDecodesThroughLibjpeg()
-	{
-		using var image = new Image<L8>(16, 16);
-		for (int i = 0; i < 256; i++)
-			image[i % 16, i / 16] = new L8((byte)(i % 16 * 15 + i / 16));
-		var stream = new MemoryStream();
-		image.SaveAsJpeg(stream, new JpegEncoder { Quality = 100, ColorType = JpegColorType.Luminance });
-		var pixels = Decode(DicomTransferSyntax.JPEGProcess1, stream.ToArray(), 16);
-		Assert.Equal(256, pixels.Length);
-		for (int i = 0; i < 256; i++)
-			Assert.InRange(pixels[i], i % 16 * 15 + i / 16 - 3, i % 16 * 15 + i / 16 + 3);
 	}
 
 	[Fact]

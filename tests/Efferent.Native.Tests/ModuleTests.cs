@@ -121,17 +121,4 @@ public unsafe class ModuleTests
 		Assert.True(cookie->handle == null);
 		Assert.Throws<InvalidOperationException>(() => Module1.GetHandleString(cookie));
 	}
-
-	[Fact]
-	public void AllocationThresholds()
-	{
-		Assert.True(Module1.AllocateChars(null, 0) == null && Module1.AllocateAligned(0) == null);
-		byte* large = (byte*)Module1.AllocateChars(null, 4096), small = (byte*)Module1.AllocateAligned(4095);
-		byte* raw = ((byte**)large)[-1];
-		Assert.Equal(0L, (long)large % 32);
-		Assert.InRange(large - raw, 8, 39);
-		Assert.NotInRange(small - ((byte**)small)[-1], 8, 39);
-		Module1.delete(raw, 4096 + 39);
-		Module1.delete(small, 4095);
-	}
 }

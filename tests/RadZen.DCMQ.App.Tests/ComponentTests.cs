@@ -72,7 +72,7 @@ public class ComponentTests : BunitContext
 		cut.WaitForAssertion(() => cut.FindAll("button").First(b => b.TextContent.Contains(text) || b.GetAttribute("title") == text).Click());
 
 	[Fact]
-	public async Task QueueCardsShowStatusAndCounts_ConfigurationRefusesAnEmptyName_TrashRemovesTheQueue()
+	public async Task QueueCardsShowStatusAndCounts_ConfigurationRefusesAnEmptyName_CogSavesAnEdit_TrashRemovesTheQueue()
 	{
 		var queue = await AddQueue("CT out", ("Error", "High"), ("Error", "Low"), ("Queued", "Low"), ("Sent", "Low"));
 		var cut = Render<QueueStatusComponent>();
@@ -90,10 +90,16 @@ public class ComponentTests : BunitContext
 		Assert.Single(await Engine.ListQueueDefinitions());
 		Click(cut, "Cancel");
 
+		Click(cut, "Configure this queue");
+		cut.WaitForAssertion(() => cut.Find("input[placeholder='Queue name']").Change("CT renamed"));
+		cut.Find("form").Submit();
+		cut.WaitForAssertion(() => Assert.DoesNotContain("Performance", cut.Markup));
+		Assert.Equal("CT renamed", Assert.Single(await Engine.ListQueueDefinitions()).Name);
+
 		Click(cut, "Remove this queue");
 		cut.WaitForAssertion(() => Assert.Contains("Remove this queue?", cut.Markup));
 		Click(cut, "Remove queue");
-		cut.WaitForAssertion(() => Assert.DoesNotContain("CT out", cut.Markup));
+		cut.WaitForAssertion(() => Assert.DoesNotContain("CT renamed", cut.Markup));
 		Assert.Empty(await Engine.ListQueueDefinitions());
 		Assert.Equal(1, WithDb(db => db.Set<QueueEntryModel>().Count()));
 	}

@@ -15,20 +15,27 @@ public class ProgramTests
 		(Task)typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [args])!;
 
 	[Fact]
-	public async Task MigrateVerbCopiesTheLiteDbFileIntoPostgresAndDoesNotStartTheService()
+	public async Task MigrateVerbCopiesTheLiteDbFileIntoPostgresAndDoesNotStartTheService_OtherTypesCopyNothing()
 	{
 		var liteFile = Path.Combine(Directory.CreateTempSubdirectory().FullName, "dcmq.db");
 		using (var lite = new LiteDB.LiteDatabase(liteFile))
+		{
 			lite.GetCollection<QueueDefinitionModel>("queuedefinitions").Insert(new QueueDefinitionModel { QueueID = "q1", Name = "Migrated", RemoteAETitle = "PACS", RemoteHost = "pacs" });
+			lite.GetCollection<RoutingRuleModel>("routingrules").Insert(new RoutingRuleModel { QueueID = "q1", Filters = [new() { Id = Guid.NewGuid(), TagName = "Modality", FilterString = "CT" }] });
+			lite.GetCollection<QueueEntryModel>("queueentries").Insert(new QueueEntryModel { QueueID = "q1", PatientName = "A", ReceivedDateTime = DateTime.Now });
+		}
 		var target = AppFactory.Postgres + "dcmq_apptests_migrated";
-		using (var db = new ApplicationDbContext(new DbContextOptionsBuilder<ApplicationDbContext>().UseNpgsql(target).Options, null!))
-			db.Database.EnsureDeleted();
+		using var db = new ApplicationDbContext(new DbContextOptionsBuilder<ApplicationDbContext>().UseNpgsql(target).Options, null!);
+		db.Database.EnsureDeleted();
+
+		await RunMain("migrate", "--from-type", "mongodb", "--from-connection-string", $"Filename={liteFile}", "--to-connection-string", target);
+		Assert.False(db.Database.CanConnect());
 
 		var run = RunMain("migrate", "--from-connection-string", $"Filename={liteFile}", "--to-connection-string", target);
 		Assert.Same(run, await Task.WhenAny(run, Task.Delay(60000)));
-
-		using (var db = new ApplicationDbContext(new DbContextOptionsBuilder<ApplicationDbContext>().UseNpgsql(target).Options, null!))
-			Assert.Equal("Migrated", db.Set<QueueDefinitionModel>().Single().Name);
+		Assert.Equal("Migrated", db.QueueDefinitions.Single().Name);
+		Assert.Equal("Modality", db.RoutingRules.Include(r => r.Filters).Single().Filters.Single().TagName);
+		Assert.Equal("A", db.QueueEntries.Single().PatientName);
 	}
 
 	[Fact]

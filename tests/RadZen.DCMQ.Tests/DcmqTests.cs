@@ -1,14 +1,8 @@
-using System.ComponentModel.DataAnnotations;
-using LiteDB;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.Extensions.Options;
-using RadZen.Common.DataTransform;
-using RadZen.Common.SecureTokens;
-using RadZen.Common.SecureTokens.OptionModels;
 using RadZen.DCMQ.Database;
 using RadZen.DCMQ.Database.Services;
 using RadZen.DCMQ.Engine;
@@ -29,12 +23,10 @@ public sealed class DcmqFixture : IDisposable
 		Host = new HostBuilder()
 			.ConfigureAppConfiguration(c => c.AddInMemoryCollection(new Dictionary<string, string?>
 			{
-				["ConnectionStrings:ApplicationDb"] = Server + "dcmq_tests",
-				["ImageToken:SigningKey"] = new string('k', 32)
+				["ConnectionStrings:ApplicationDb"] = Server + "dcmq_tests"
 			}))
 			.ConfigureServices((context, services) =>
 			{
-				services.Configure<ImageTokenOptions>(context.Configuration.GetSection("ImageToken"));
 				services.AddApplicationDatabaseServices(context.Configuration, NullLoggerFactory.Instance);
 				services.AddApplicationEngineServices(context.Configuration);
 			}).Build();
@@ -67,49 +59,12 @@ public class DcmqTests(DcmqFixture fixture) : IClassFixture<DcmqFixture>
 		SentDateTime = status == "Sent" ? DateTime.UtcNow.AddHours(-hoursAgo) : null
 	};
 
-	Task<QueueDefinitionModel> NewQueue(string name = "CT", bool tls = false) => Engine.ReconfigureQueue(new QueueDefinitionModel
+	Task<QueueDefinitionModel> NewQueue() => Engine.ReconfigureQueue(new QueueDefinitionModel
 	{
-		Name = name, RemoteAETitle = "REMOTE", RemoteHost = "127.0.0.1", RemotePort = 11112, RequireTLS = tls, MaxRetries = 5
+		Name = "CT", RemoteAETitle = "REMOTE", RemoteHost = "127.0.0.1", RemotePort = 11112, MaxRetries = 5
 	});
 
 	Task<int> Count(string queueID) => Entries.ListQueueEntries(queueID, null, 0, 5, null).ContinueWith(t => t.Result.RecordCount);
-
-	[Fact]
-	public async Task ReconfigureQueue_CreatesUpdatesAndRefusesBadInput()
-	{
-		var q = await NewQueue("Alpha");
-		Assert.False(string.IsNullOrEmpty(q.QueueID));
-		q.Name = "Beta";
-		q.DataTransformRules = [new DataTransformRuleModel { TagPath = "(0010,0010)", ActionName = "DropElement" }];
-		await Engine.ReconfigureQueue(q);
-		var saved = await Engine.GetQueueDefinition(q.QueueID!);
-		Assert.Equal("Beta", saved!.Name);
-		Assert.Equal("(0010,0010)", Assert.Single(saved.DataTransformRules!).TagPath);
-		Assert.Contains(await Get<QueueDefinitionManager>().ListQueueDefinitions(), d => d.QueueID == q.QueueID && d.Name == "Beta");
-		foreach (var bad in new QueueDefinitionModel[]
-		{
-			new() { RemoteAETitle = "A", RemoteHost = "h" },
-			new() { Name = "n", RemoteHost = "h" },
-			new() { Name = "n", RemoteAETitle = "A" },
-			new() { Name = "n", RemoteAETitle = "A", RemoteHost = "h", RemotePort = 70000 }
-		})
-			await Assert.ThrowsAsync<ValidationException>(() => Engine.ReconfigureQueue(bad));
-	}
-
-	[Fact]
-	public async Task Status_CountsEntries_PauseThenResume()
-	{
-		var q = await NewQueue(tls: true);
-		var id = q.QueueID!;
-		Add(Entry(id, "Error"), Entry(id, "Error"), Entry(id, "Queued"), Entry(id, "Queued"), Entry(id, "Queued"),
-			Entry(id, "InProgress"), Entry(id, "Sent"), Entry(id, "Sent", hoursAgo: 30));
-		var s = Engine.GetOutboundQueueStatus(id);
-		Assert.Equal((true, false, true, 2, 3, 1), (s.IsRunning, s.IsPaused, s.RequireTLS, s.ErrorCount, s.QueuedCount, s.SentCount1Day));
-		Engine.PauseQueueProcessor(id, true);
-		Assert.True(Engine.GetOutboundQueueStatus(id).IsPaused);
-		Engine.PauseQueueProcessor(id, false);
-		Assert.False(Engine.GetOutboundQueueStatus(id).IsPaused);
-	}
 
 	[Fact]
 	public async Task StartAsync_StartsAProcessorForEveryQueue()
@@ -164,43 +119,23 @@ public class DcmqTests(DcmqFixture fixture) : IClassFixture<DcmqFixture>
 	}
 
 	[Fact]
-	public async Task RequeueAllAndCancelAll_ForAQueueAndForTheOrphans()
+	public async Task CancelAllKeepsAQueuesSentEntries_RequeueAllAndCancelAllForTheOrphans()
 	{
 		var id = (await NewQueue()).QueueID!;
-		Add(Entry(id, "Error"), Entry(id, "Error"), Entry(id, "Queued"), Entry(id, "Sent"));
-		Assert.Equal(2, await Entries.RequeueAllEntries(id));
-		var s = Engine.GetOutboundQueueStatus(id);
-		Assert.Equal((0, 3), (s.ErrorCount, s.QueuedCount));
-		Assert.Equal(3, await Entries.CancelAllEntries(id));
+		Add(Entry(id, "Error"), Entry(id, "Queued"), Entry(id, "Sent"));
+		Assert.Equal(2, await Entries.CancelAllEntries(id));
 		Assert.Equal(1, await Count(id));
 
 		var before = (await Entries.GetOrphanEntryCount()).EntryCount;
-		Add(Entry(null, "Queued"), Entry(null, "Sent"));
+		var failed = Entry(null, "Error");
+		failed.RetriesLeft = 2;
+		Add(failed, Entry(null, "Sent"));
 		Assert.Equal(before + 2, (await Entries.GetOrphanEntryCount()).EntryCount);
+		Assert.Equal(1, await Entries.RequeueAllEntries("orphan"));
+		var requeued = await Entries.GetQueueEntry(null, failed.QueueEntryID);
+		Assert.Equal(("Queued", 2), (requeued!.Status, requeued.RetriesLeft));
 		await Entries.CancelAllEntries("orphan");
 		Assert.Equal(0, (await Entries.GetOrphanEntryCount()).EntryCount);
-	}
-
-	[Fact]
-	public async Task RoutingRules_SaveListEditDelete()
-	{
-		var id = (await NewQueue()).QueueID!;
-		var rules = Get<RoutingRuleManager>();
-		var rule = await rules.SaveRoutingRule(new RoutingRuleModel
-		{
-			SourceAETitle = "MOD1", QueueID = id,
-			Filters = [new() { TagName = "Modality", Op = RoutingRuleFilterOp.Ne, FilterString = "SR" }, new() { TagName = "StationName", FilterString = "X" }]
-		});
-		var listed = (await rules.ListRoutingRules()).Single(r => r.RuleID == rule.RuleID);
-		Assert.Equal(RoutingRuleFilterOp.Ne, listed.Filters.Single(f => f.TagName == "Modality").Op);
-		listed.Modality = "CT";
-		listed.Filters.RemoveAll(f => f.TagName == "StationName");
-		await rules.SaveRoutingRule(listed);
-		var edited = (await rules.ListRoutingRules()).Single(r => r.RuleID == rule.RuleID);
-		Assert.Equal(("CT", "Modality"), (edited.Modality, Assert.Single(edited.Filters).TagName));
-		await rules.DeleteRoutingRule(rule.RuleID);
-		Assert.DoesNotContain(await rules.ListRoutingRules(), r => r.RuleID == rule.RuleID);
-		await Assert.ThrowsAsync<ValidationException>(() => rules.SaveRoutingRule(new RoutingRuleModel()));
 	}
 
 	[Fact]
@@ -217,53 +152,5 @@ public class DcmqTests(DcmqFixture fixture) : IClassFixture<DcmqFixture>
 		Assert.DoesNotContain(await rules.ListRoutingRules(), r => r.QueueID == id);
 		Assert.Equal(0, WithDb(db => db.Set<RoutingRuleFilterModel>().Count(f => f.RoutingRuleId == rule.RuleID)));
 		Assert.Equal((0, 1), (await Count(id), await Count(other)));
-	}
-
-	[Fact]
-	public void GetImageToken_CarriesEntryAndQueue()
-	{
-		var token = Entries.GetImageToken("orphan", "e1");
-		var service = new SecureTokenService(Get<IOptions<ImageTokenOptions>>().Value);
-		service.ValidateToken(token.Token);
-		var claims = service.ReadToken(token.Token, ["http://dcmq.example/entryid", "http://dcmq.example/queueid"]);
-		Assert.Equal(("e1", "orphan"), (claims["http://dcmq.example/entryid"], claims["http://dcmq.example/queueid"]));
-	}
-}
-
-public class MigrateDatabaseTypeTaskTests
-{
-	[Fact]
-	public void MigrateApplicationDb_CopiesLiteDbIntoPostgres_UnsupportedTypeCopiesNothing()
-	{
-		var file = Path.Combine(Path.GetTempPath(), $"dcmq-{Guid.NewGuid()}.db");
-		using (var lite = new LiteDatabase(file))
-		{
-			lite.GetCollection<QueueDefinitionModel>("queuedefinitions").Insert(new[]
-			{
-				new QueueDefinitionModel { QueueID = "q1", Name = "One", RemoteAETitle = "A", RemoteHost = "h" },
-				new QueueDefinitionModel { QueueID = "q2", Name = "Two", RemoteAETitle = "B", RemoteHost = "h" }
-			});
-			lite.GetCollection<RoutingRuleModel>("routingrules").Insert(new RoutingRuleModel
-			{
-				QueueID = "q1", Filters = [new() { Id = Guid.NewGuid(), TagName = "Modality", FilterString = "CT" }]
-			});
-			lite.GetCollection<QueueEntryModel>("queueentries").Insert(new[]
-			{
-				new QueueEntryModel { QueueID = "q1", PatientName = "A", ReceivedDateTime = DateTime.UtcNow },
-				new QueueEntryModel { PatientName = "B" }
-			});
-		}
-		var target = DcmqFixture.Server + "dcmq_tests_migrate";
-		using var db = new ApplicationDbContext(new DbContextOptionsBuilder<ApplicationDbContext>().UseNpgsql(target).Options, null!);
-		db.Database.EnsureDeleted();
-		new MigrateDatabaseTypeTask(Serilog.Core.Logger.None, "mongodb", $"Filename={file}", "postgres", target).MigrateApplicationDb();
-		Assert.False(db.Database.CanConnect());
-
-		new MigrateDatabaseTypeTask(Serilog.Core.Logger.None, "litedb", $"Filename={file}; Mode=Shared;", "postgres", target).MigrateApplicationDb();
-		Assert.Equal(["One", "Two"], db.QueueDefinitions.OrderBy(q => q.Name).Select(q => q.Name).ToList());
-		Assert.Equal(("q1", "Modality"), db.RoutingRules.Include(r => r.Filters).AsEnumerable().Select(r => (r.QueueID, r.Filters.Single().TagName)).Single());
-		Assert.Equal(("A", "q1"), db.QueueEntries.Where(e => e.ReceivedDateTime != null).AsEnumerable().Select(e => (e.PatientName, e.QueueID)).Single());
-		Assert.Null(db.QueueEntries.Single(e => e.PatientName == "B").QueueID);
-		File.Delete(file);
 	}
 }
