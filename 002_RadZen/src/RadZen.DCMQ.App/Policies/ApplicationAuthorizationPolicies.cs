@@ -2,6 +2,9 @@ using Microsoft.AspNetCore.Authorization;
 
 namespace RadZen.DCMQ.App.Policies;
 
+/// <summary>
+/// Registers the application's authorization policies.
+/// </summary>
 public static class ApplicationAuthorizationPolicies
 {
 	/// <summary>

@@ -7,15 +7,25 @@ using RadZen.DCMQ.Database.Services;
 
 namespace RadZen.DCMQ.Database;
 
+/// <summary>
+/// Registers and creates the application database.
+/// </summary>
 public static class ApplicationDatabaseServices
 {
-	// Connection string: ConnectionStrings:ApplicationDb (PostgreSQL). Options are a singleton so the
-	// singleton managers can open their own contexts.
-	public static IServiceCollection AddApplicationDatabaseServices(this IServiceCollection services, IConfiguration configuration, ILoggerFactory loggerFactory) =>
-		services.AddDbContext<ApplicationDbContext>(o => o
+	/// <summary>
+	/// Registers ApplicationDbContext on the PostgreSQL database of ConnectionStrings:ApplicationDb. The options are a
+	/// singleton so the singleton managers can open their own contexts.
+	/// </summary>
+	public static IServiceCollection AddApplicationDatabaseServices(this IServiceCollection services, IConfiguration configuration, ILoggerFactory loggerFactory)
+	{
+		return services.AddDbContext<ApplicationDbContext>(o => o
 			.UseNpgsql(configuration.GetConnectionString(ApplicationDbContext.ConnectionStringName))
 			.UseLoggerFactory(loggerFactory), ServiceLifetime.Scoped, ServiceLifetime.Singleton);
+	}
 
+	/// <summary>
+	/// Creates the application database and its tables when they do not exist yet.
+	/// </summary>
 	public static void InitializeApplicationDatabase(this IHost host)
 	{
 		using var scope = host.Services.CreateScope();

@@ -8,24 +8,43 @@ using RadZen.DCMQ.Models;
 
 namespace RadZen.DCMQ.Engine;
 
-public class DCMQEngine(DbContextOptions<ApplicationDbContext> options, IConfiguration configuration, QueueDefinitionManager queueDefinitionManager)
-	: ApplicationDbService(options, configuration), IDCMQEngine
+/// <summary>
+/// The queue engine: keeps one processor state per queue and reads and writes the queue definitions.
+/// </summary>
+public class DCMQEngine : ApplicationDbService, IDCMQEngine
 {
-	// One processor state per queue; a queue with a state is running. No code sends entries to a
-	// remote node yet, so a processor never sees its destination down.
+	/// <summary>
+	/// One processor state per queue; a queue with a state is running. No code sends entries to a
+	/// remote node yet, so a processor never sees its destination down.
+	/// </summary>
 	private sealed class QueueProcessorState
 	{
 		public bool IsPaused;
 	}
 
+	private readonly QueueDefinitionManager queueDefinitionManager;
 	private readonly ConcurrentDictionary<string, QueueProcessorState> processors = new();
 
+	public DCMQEngine(DbContextOptions<ApplicationDbContext> options, IConfiguration configuration, QueueDefinitionManager queueDefinitionManager)
+		: base(options, configuration)
+	{
+		this.queueDefinitionManager = queueDefinitionManager;
+	}
+
+	/// <summary>
+	/// Starts a processor for every stored queue.
+	/// </summary>
 	public async Task StartAsync(CancellationToken cancellationToken)
 	{
 		foreach (var queue in await ListQueueDefinitions())
+		{
 			processors.GetOrAdd(queue.QueueID!, _ => new());
+		}
 	}
 
+	/// <summary>
+	/// Gets the processor state of a queue and the counts of its failed, queued and recently sent entries.
+	/// </summary>
 	public OutboundQueueStatusModel GetOutboundQueueStatus(string queueID)
 	{
 		using var db = Db();
@@ -44,36 +63,63 @@ public class DCMQEngine(DbContextOptions<ApplicationDbContext> options, IConfigu
 		};
 	}
 
+	/// <summary>
+	/// Pauses or resumes the processor of a queue; a queue without a processor raises InvalidOperationException.
+	/// </summary>
 	public void PauseQueueProcessor(string queueID, bool pause)
 	{
 		if (!processors.TryGetValue(queueID, out var state))
+		{
 			throw new InvalidOperationException($"Queue {queueID} has no running processor.");
+		}
 		state.IsPaused = pause;
 	}
 
-	public Task<List<QueueDefinitionModel>> ListQueueDefinitions() => queueDefinitionManager.ListQueueDefinitions();
+	/// <summary>
+	/// Lists the queue definitions by name.
+	/// </summary>
+	public Task<List<QueueDefinitionModel>> ListQueueDefinitions()
+	{
+		return queueDefinitionManager.ListQueueDefinitions();
+	}
 
+	/// <summary>
+	/// Gets a queue definition, or null when there is none with that ID.
+	/// </summary>
 	public async Task<QueueDefinitionModel?> GetQueueDefinition(string queueID)
 	{
 		using var db = Db();
 		return await db.QueueDefinitions.FindAsync(queueID);
 	}
 
+	/// <summary>
+	/// Validates the definition, creates it (with a new ID when it has none) or updates it, and starts its
+	/// processor when it has none.
+	/// </summary>
 	public async Task<QueueDefinitionModel> ReconfigureQueue(QueueDefinitionModel definition)
 	{
 		Validator.ValidateObject(definition, new ValidationContext(definition), true);
 		using var db = Db();
 		if (string.IsNullOrEmpty(definition.QueueID))
+		{
 			definition.QueueID = Guid.NewGuid().ToString();
+		}
 		if (await db.QueueDefinitions.AnyAsync(q => q.QueueID == definition.QueueID))
+		{
 			db.Update(definition);
+		}
 		else
+		{
 			db.Add(definition);
+		}
 		await db.SaveChangesAsync();
 		processors.GetOrAdd(definition.QueueID, _ => new());
 		return definition;
 	}
 
+	/// <summary>
+	/// Removes a queue with its entries and routing rules in one transaction, then stops its processor.
+	/// </summary>
 	public async Task RemoveQueue(string queueID)
 	{
 		using var db = Db();

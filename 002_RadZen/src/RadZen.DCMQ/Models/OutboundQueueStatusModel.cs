@@ -1,5 +1,8 @@
 namespace RadZen.DCMQ.Models;
 
+/// <summary>
+/// The state of a queue's processor and the counts of its failed, queued and recently sent entries.
+/// </summary>
 public class OutboundQueueStatusModel
 {
 	public string? QueueID { get; set; }

@@ -3,6 +3,9 @@ using RadZen.Common.DataTransform;
 
 namespace RadZen.DCMQ.Models;
 
+/// <summary>
+/// A queue's settings: its name, the local and remote AE, TLS, data transforms and send performance.
+/// </summary>
 public class QueueDefinitionModel
 {
 	public string? QueueID { get; set; }

@@ -2,13 +2,30 @@ using RadZen.Common.Storage.Models;
 
 namespace RadZen.DCMQ.Models;
 
-public enum QueuePriority { Low, Medium, High }
-
-public static class QueueEntryStatus
+/// <summary>
+/// The priorities of a queue entry.
+/// </summary>
+public enum QueuePriority
 {
-	public const string Queued = "Queued", InProgress = "InProgress", Sent = "Sent", Error = "Error";
+	Low,
+	Medium,
+	High
 }
 
+/// <summary>
+/// The statuses of a queue entry.
+/// </summary>
+public static class QueueEntryStatus
+{
+	public const string Queued = "Queued";
+	public const string InProgress = "InProgress";
+	public const string Sent = "Sent";
+	public const string Error = "Error";
+}
+
+/// <summary>
+/// A stored DICOM file waiting in a queue (or unassigned) to be sent to a remote node.
+/// </summary>
 public class QueueEntryModel : IStoredFile
 {
 	public string QueueEntryID { get; set; } = Guid.NewGuid().ToString();
@@ -40,11 +57,17 @@ public class QueueEntryModel : IStoredFile
 	public long SendDuration { get; set; }
 }
 
+/// <summary>
+/// A number of queue entries.
+/// </summary>
 public class QueueEntryCountModel
 {
 	public int EntryCount { get; set; }
 }
 
+/// <summary>
+/// The arguments of an action on one queue entry: the new priority, or the queue to move it to.
+/// </summary>
 public class ManageQueueEntryModel
 {
 	public string? Priority { get; set; }

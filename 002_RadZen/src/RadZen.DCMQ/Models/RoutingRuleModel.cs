@@ -2,8 +2,23 @@ using System.ComponentModel.DataAnnotations;
 
 namespace RadZen.DCMQ.Models;
 
-public enum RoutingRuleFilterOp { Eq, Ne, Match, NMatch, Gt, Gte, Lt }
+/// <summary>
+/// How a routing rule filter compares a tag's value with its filter string.
+/// </summary>
+public enum RoutingRuleFilterOp
+{
+	Eq,
+	Ne,
+	Match,
+	NMatch,
+	Gt,
+	Gte,
+	Lt
+}
 
+/// <summary>
+/// Routes the images that match its AE titles, modality and filters to a queue.
+/// </summary>
 public class RoutingRuleModel
 {
 	public string RuleID { get; set; } = Guid.NewGuid().ToString();
@@ -15,6 +30,9 @@ public class RoutingRuleModel
 	public List<RoutingRuleFilterModel> Filters { get; set; } = new();
 }
 
+/// <summary>
+/// One filter of a routing rule on a DICOM tag.
+/// </summary>
 public class RoutingRuleFilterModel
 {
 	public Guid Id { get; set; }

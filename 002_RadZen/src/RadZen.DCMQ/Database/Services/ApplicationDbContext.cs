@@ -6,9 +6,20 @@ using RadZen.DCMQ.Models;
 
 namespace RadZen.DCMQ.Database.Services;
 
-public class ApplicationDbContext(DbContextOptions<ApplicationDbContext> options, IConfiguration configuration) : DbContext(options)
+/// <summary>
+/// The application's queues, routing rules and queue entries in PostgreSQL.
+/// </summary>
+public class ApplicationDbContext : DbContext
 {
 	public const string ConnectionStringName = "ApplicationDb";
+
+	private readonly IConfiguration configuration;
+
+	public ApplicationDbContext(DbContextOptions<ApplicationDbContext> options, IConfiguration configuration)
+		: base(options)
+	{
+		this.configuration = configuration;
+	}
 
 	public DbSet<QueueDefinitionModel> QueueDefinitions => Set<QueueDefinitionModel>();
 	public DbSet<RoutingRuleModel> RoutingRules => Set<RoutingRuleModel>();
@@ -17,7 +28,9 @@ public class ApplicationDbContext(DbContextOptions<ApplicationDbContext> options
 	protected override void OnConfiguring(DbContextOptionsBuilder builder)
 	{
 		if (!builder.IsConfigured)
+		{
 			builder.UseNpgsql(configuration.GetConnectionString(ConnectionStringName));
+		}
 	}
 
 	protected override void OnModelCreating(ModelBuilder model)
@@ -47,8 +60,22 @@ public class ApplicationDbContext(DbContextOptions<ApplicationDbContext> options
 	}
 }
 
-// Base of the singleton services: each call works on its own short-lived context.
-public abstract class ApplicationDbService(DbContextOptions<ApplicationDbContext> options, IConfiguration configuration)
+/// <summary>
+/// Base of the singleton services: each call works on its own short-lived context.
+/// </summary>
+public abstract class ApplicationDbService
 {
-	protected ApplicationDbContext Db() => new(options, configuration);
+	private readonly DbContextOptions<ApplicationDbContext> options;
+	private readonly IConfiguration configuration;
+
+	protected ApplicationDbService(DbContextOptions<ApplicationDbContext> options, IConfiguration configuration)
+	{
+		this.options = options;
+		this.configuration = configuration;
+	}
+
+	protected ApplicationDbContext Db()
+	{
+		return new ApplicationDbContext(options, configuration);
+	}
 }

@@ -4,11 +4,32 @@ using RadZen.DCMQ.Models;
 
 namespace RadZen.DCMQ.Database.Services;
 
-// Copies the application data between database types. The LiteDB source holds the collections
-// "queuedefinitions" (QueueDefinitionModel), "routingrules" (RoutingRuleModel, filters embedded)
-// and "queueentries" (QueueEntryModel).
-public class MigrateDatabaseTypeTask(Serilog.ILogger logger, string fromType, string fromConnectionString, string toType, string toConnectionString)
+/// <summary>
+/// Copies the application data between database types. The LiteDB source holds the collections
+/// "queuedefinitions" (QueueDefinitionModel), "routingrules" (RoutingRuleModel, filters embedded)
+/// and "queueentries" (QueueEntryModel).
+/// </summary>
+public class MigrateDatabaseTypeTask
 {
+	private readonly Serilog.ILogger logger;
+	private readonly string fromType;
+	private readonly string fromConnectionString;
+	private readonly string toType;
+	private readonly string toConnectionString;
+
+	public MigrateDatabaseTypeTask(Serilog.ILogger logger, string fromType, string fromConnectionString, string toType, string toConnectionString)
+	{
+		this.logger = logger;
+		this.fromType = fromType;
+		this.fromConnectionString = fromConnectionString;
+		this.toType = toType;
+		this.toConnectionString = toConnectionString;
+	}
+
+	/// <summary>
+	/// Copies the queues, routing rules and queue entries from a LiteDB file into PostgreSQL, creating the target
+	/// tables first; any other pair of types is logged as not supported and copies nothing.
+	/// </summary>
 	public void MigrateApplicationDb()
 	{
 		if (!fromType.Equals("litedb", StringComparison.OrdinalIgnoreCase) || !toType.Equals("postgres", StringComparison.OrdinalIgnoreCase))

@@ -5,8 +5,19 @@ using RadZen.DCMQ.Models;
 
 namespace RadZen.DCMQ.Engine.Services;
 
-public class QueueDefinitionManager(DbContextOptions<ApplicationDbContext> options, IConfiguration configuration) : ApplicationDbService(options, configuration)
+/// <summary>
+/// Reads the queue definitions.
+/// </summary>
+public class QueueDefinitionManager : ApplicationDbService
 {
+	public QueueDefinitionManager(DbContextOptions<ApplicationDbContext> options, IConfiguration configuration)
+		: base(options, configuration)
+	{
+	}
+
+	/// <summary>
+	/// Lists the queue definitions by name.
+	/// </summary>
 	public async Task<List<QueueDefinitionModel>> ListQueueDefinitions()
 	{
 		using var db = Db();

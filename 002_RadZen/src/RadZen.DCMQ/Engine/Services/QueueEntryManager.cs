@@ -9,13 +9,33 @@ using RadZen.DCMQ.Models;
 
 namespace RadZen.DCMQ.Engine.Services;
 
-public class QueueEntryManager(DbContextOptions<ApplicationDbContext> options, IConfiguration configuration, IOptions<ImageTokenOptions> imageTokenOptions)
-	: ApplicationDbService(options, configuration)
+/// <summary>
+/// Lists and manages the entries of a queue, or the unassigned ("orphan") entries, and issues image tokens for them.
+/// </summary>
+public class QueueEntryManager : ApplicationDbService
 {
-	// "orphan" (or null) selects the entries that belong to no queue.
-	private static IQueryable<QueueEntryModel> InQueue(ApplicationDbContext db, string? queueID) =>
-		queueID is null or "orphan" ? db.QueueEntries.Where(e => e.QueueID == null) : db.QueueEntries.Where(e => e.QueueID == queueID);
+	private readonly IOptions<ImageTokenOptions> imageTokenOptions;
 
+	public QueueEntryManager(DbContextOptions<ApplicationDbContext> options, IConfiguration configuration, IOptions<ImageTokenOptions> imageTokenOptions)
+		: base(options, configuration)
+	{
+		this.imageTokenOptions = imageTokenOptions;
+	}
+
+	// "orphan" (or null) selects the entries that belong to no queue.
+	private static IQueryable<QueueEntryModel> InQueue(ApplicationDbContext db, string? queueID)
+	{
+		if (queueID is null or "orphan")
+		{
+			return db.QueueEntries.Where(e => e.QueueID == null);
+		}
+		return db.QueueEntries.Where(e => e.QueueID == queueID);
+	}
+
+	/// <summary>
+	/// Lists one page of a queue's entries, newest first, with any of the given statuses (any case) and matching the
+	/// search text in the patient, study or AE title fields; the page carries the count over all pages.
+	/// </summary>
 	public async Task<PagedList<QueueEntryModel>> ListQueueEntries(string queueID, string[]? statuses, int start, int pageSize, string? search)
 	{
 		using var db = Db();
@@ -39,6 +59,10 @@ public class QueueEntryManager(DbContextOptions<ApplicationDbContext> options, I
 		};
 	}
 
+	/// <summary>
+	/// Requeues, cancels, reprioritizes or moves one entry of a queue. An unknown entry or target queue raises
+	/// KeyNotFoundException, an unknown action ArgumentException.
+	/// </summary>
 	public async Task ManageQueueEntry(string queueID, string entryID, string action, ManageQueueEntryModel model)
 	{
 		using var db = Db();
@@ -77,17 +101,23 @@ public class QueueEntryManager(DbContextOptions<ApplicationDbContext> options, I
 		entry.RetriesLeft = queue?.MaxRetries ?? entry.RetriesLeft;
 	}
 
-	// Cancels (removes) the queued and failed entries of a queue, or every unassigned entry.
+	/// <summary>
+	/// Cancels (removes) the queued and failed entries of a queue, or every unassigned entry; returns how many.
+	/// </summary>
 	public async Task<int> CancelAllEntries(string queueID)
 	{
 		using var db = Db();
 		var query = InQueue(db, queueID);
 		if (queueID != "orphan")
+		{
 			query = query.Where(e => e.Status == QueueEntryStatus.Queued || e.Status == QueueEntryStatus.Error);
+		}
 		return await query.ExecuteDeleteAsync();
 	}
 
-	// Puts the failed entries of a queue (or the unassigned ones) back in the queue.
+	/// <summary>
+	/// Puts the failed entries of a queue (or the unassigned ones) back in the queue; returns how many.
+	/// </summary>
 	public async Task<int> RequeueAllEntries(string queueID)
 	{
 		using var db = Db();
@@ -98,22 +128,33 @@ public class QueueEntryManager(DbContextOptions<ApplicationDbContext> options, I
 			.SetProperty(e => e.RetriesLeft, e => retries ?? e.RetriesLeft));
 	}
 
+	/// <summary>
+	/// Counts the unassigned entries.
+	/// </summary>
 	public async Task<QueueEntryCountModel> GetOrphanEntryCount()
 	{
 		using var db = Db();
 		return new QueueEntryCountModel { EntryCount = await InQueue(db, null).CountAsync() };
 	}
 
+	/// <summary>
+	/// Gets an entry of a queue (null or "orphan" for the unassigned ones), or null when it has none with that ID.
+	/// </summary>
 	public async Task<QueueEntryModel?> GetQueueEntry(string? queueID, string entryID)
 	{
 		using var db = Db();
 		return await InQueue(db, queueID).SingleOrDefaultAsync(e => e.QueueEntryID == entryID);
 	}
 
-	public SecureToken GetImageToken(string queueID, string entryID) =>
-		new SecureTokenService(imageTokenOptions.Value).IssueToken(new Dictionary<string, string>
+	/// <summary>
+	/// Issues the signed token of the image viewer's URL for an entry of a queue.
+	/// </summary>
+	public SecureToken GetImageToken(string queueID, string entryID)
+	{
+		return new SecureTokenService(imageTokenOptions.Value).IssueToken(new Dictionary<string, string>
 		{
 			["http://dcmq.example/entryid"] = entryID,
 			["http://dcmq.example/queueid"] = queueID
 		});
+	}
 }

@@ -6,15 +6,28 @@ using RadZen.DCMQ.Models;
 
 namespace RadZen.DCMQ.Engine.Services;
 
-public class RoutingRuleManager(DbContextOptions<ApplicationDbContext> options, IConfiguration configuration) : ApplicationDbService(options, configuration)
+/// <summary>
+/// Lists, saves and deletes the routing rules with their filters.
+/// </summary>
+public class RoutingRuleManager : ApplicationDbService
 {
+	public RoutingRuleManager(DbContextOptions<ApplicationDbContext> options, IConfiguration configuration)
+		: base(options, configuration)
+	{
+	}
+
+	/// <summary>
+	/// Lists the routing rules with their filters, by source AE title.
+	/// </summary>
 	public async Task<List<RoutingRuleModel>> ListRoutingRules()
 	{
 		using var db = Db();
 		return await db.RoutingRules.Include(r => r.Filters).OrderBy(r => r.SourceAETitle).ThenBy(r => r.RuleID).ToListAsync();
 	}
 
-	// Creates or replaces the rule and its filters.
+	/// <summary>
+	/// Creates or replaces the rule and its filters; a rule or filter that fails validation raises ValidationException.
+	/// </summary>
 	public async Task<RoutingRuleModel> SaveRoutingRule(RoutingRuleModel rule)
 	{
 		Validator.ValidateObject(rule, new ValidationContext(rule), true);
@@ -32,6 +45,9 @@ public class RoutingRuleManager(DbContextOptions<ApplicationDbContext> options, 
 		return rule;
 	}
 
+	/// <summary>
+	/// Deletes a routing rule with its filters.
+	/// </summary>
 	public async Task DeleteRoutingRule(string ruleID)
 	{
 		using var db = Db();
