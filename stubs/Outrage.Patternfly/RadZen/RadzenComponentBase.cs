@@ -8,10 +8,9 @@ using Outrage.Patternfly.Components.Utilities.Enumerations;
 
 namespace RadZen.Common.UI.Components;
 
-// Scope is the publishing session's service scope, so a notification shows only in that session.
-public class Notification(object scope, AlertColor color, string title, string? message)
+// Published on the session's own event bus, so a notification shows only in that session.
+public class Notification(AlertColor color, string title, string? message)
 {
-	public object Scope { get; } = scope;
 	public AlertColor Color { get; } = color;
 	public string Title { get; } = title;
 	public string? Message { get; } = message;
@@ -27,15 +26,14 @@ public abstract class RadzenComponentBase : ComponentBase, IDisposable
 	readonly List<IDisposable> subscriptions = new();
 
 	[Inject] protected IEventBus EventBus { get; set; } = default!;
-	[Inject] internal IServiceProvider NotificationScope { get; set; } = default!;
 
 	protected void Subscribe<T>(Func<EventContext, T, Task> handler) => subscriptions.Add(EventBus.Subscribe(handler));
 
 	protected Task RaiseError(string title, string? message) =>
-		EventBus.PublishAsync(new Notification(NotificationScope, AlertColor.Danger, title, message));
+		EventBus.PublishAsync(new Notification(AlertColor.Danger, title, message));
 
 	protected Task RaiseSuccess(string title, string? message = null) =>
-		EventBus.PublishAsync(new Notification(NotificationScope, AlertColor.Success, title, message));
+		EventBus.PublishAsync(new Notification(AlertColor.Success, title, message));
 
 	// Walks the renderer's current frames of this component and of every component inside it.
 	protected IEnumerable<T> FindAllDescendants<T>()
