@@ -1,3 +1,4 @@
+using AngleSharp.Dom;
 using Bunit;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -130,6 +131,20 @@ public class ComponentTests : BunitContext
 		var cut = Render<RoutingRulesComponent>();
 		cut.WaitForAssertion(() => Assert.Contains("MR out", cut.Find("table").TextContent));
 
+		// A rule stored without a change notice, and without a queue, shows on the failsafe poll; its delete
+		// dialog names no queue after another rule's dialog was declined.
+		WithDb(db => db.Add(new RoutingRuleModel { SourceAETitle = "US1", QueueID = "" }));
+		cut.Render();
+		cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll("tbody tr").Count));
+		Click(cut, "Delete this rule");
+		cut.WaitForAssertion(() => Assert.Contains("Target Queue", cut.Markup));
+		Click(cut, "Cancel");
+		cut.WaitForAssertion(() => cut.FindAll("button[title='Delete this rule']")[1].Click());
+		cut.WaitForAssertion(() => Assert.Contains("US1", cut.Find(".pf-v5-c-modal-box").TextContent));
+		Assert.DoesNotContain("Target Queue", cut.Markup);
+		Click(cut, "Delete rule");
+		cut.WaitForAssertion(() => Assert.Single(cut.FindAll("tbody tr")));
+
 		Click(cut, "Add a new rule");
 		cut.WaitForAssertion(() => Assert.Contains("Edit routing rule", cut.Markup));
 		cut.Find("form").Submit();
@@ -156,6 +171,14 @@ public class ComponentTests : BunitContext
 
 		cut.Find("select").Change("error");
 		cut.WaitForAssertion(() => Assert.Contains("page 1 of 1 (3 items)", cut.Markup));
+
+		// Auto-refresh switched off while its first refresh is still loading: no refresh follows.
+		IElement Interval() => cut.FindAll("select").Single(s => s.TextContent.Contains("Auto-refresh off"));
+		await cut.InvokeAsync(() => { Interval().Change("15"); Interval().Change("0"); });
+		await Task.Delay(500);
+		var renders = cut.RenderCount;
+		await Task.Delay(500);
+		Assert.Equal(renders, cut.RenderCount);
 
 		Click(cut, "Pause");
 		cut.WaitForAssertion(() => Assert.True(Engine.GetOutboundQueueStatus(queue.QueueID!).IsPaused));

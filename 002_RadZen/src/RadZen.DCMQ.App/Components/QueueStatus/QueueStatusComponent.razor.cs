@@ -94,13 +94,13 @@ public class QueueStatusComponent : RadZen.Common.UI.Components.RadzenComponentB
 				// through InvokeAsync.
 				await InvokeAsync(StateHasChanged);
 			} catch(Exception ex) {
-				// Any failure in fetching the count ends polling for this loop until parameters
-				// are set again; the last known count stays on screen.
-				cancellationTokenSource.Cancel();
+				// A failed fetch is logged and retried on the next interval; the last known count
+				// stays on screen meanwhile.
+				Logger.LogError(ex, "Unable to load the unassigned entry count");
 			}
 
-			// The delay runs even after a failure or cancellation, so the loop exits only after
-			// one more interval has elapsed. With the default of 35 the wait is 35 * 1000 = 35000
+			// The delay runs even after a failure or cancellation, so a cancelled loop exits only
+			// after one more interval has elapsed. With the default of 35 the wait is 35 * 1000 = 35000
 			// ms between polls.
 			await Task.Delay(RefreshIntervalSeconds * 1000);
 		} while(!cancellationTokenSource.IsCancellationRequested);

@@ -115,6 +115,7 @@ namespace RadZen.DCMQ.App.Components.RoutingRules
 			// nothing, not even the queue lookup.
 			if (modal != null)
 			{
+				queueDef = null;
 				if (!string.IsNullOrEmpty(model.QueueID))
 				{
 					// The lookup must finish before Show so the first render of the body already

@@ -92,11 +92,10 @@ namespace RadZen.DCMQ.App.Components.RoutingRules
 					// The poll may finish after the first render, so it re-renders the card.
 					rules = await RuleManager.ListRoutingRules();
 					await InvokeAsync(StateHasChanged);
-				} catch(Exception)
+				} catch(Exception ex)
 				{
-					// A failed load ends this loop instead of retrying, and the change notices
-					// become the only source of refreshes.
-					cancellationToken.Cancel();
+					// A failed load is logged and retried on the next interval.
+					Logger.LogError(ex, "Unable to load routing rules.");
 				}
 
 				// The cancellation token is not passed to the delay, so a cancelled loop stays
