@@ -1,19 +1,19 @@
 using System;
 using System.Runtime.InteropServices;
-using c;
+using CrtImplementationDetails;
 
 internal partial class Module1
 {
 	internal static uint __scrt_native_dllmain_reason = uint.MaxValue;
 	internal static __scrt_native_startup_state __scrt_current_native_startup_state;
-	internal static bool pr;
-	internal static bool px;
-	internal static bool pu;
-	internal static bool pp;
-	internal static int ps;
-	internal static unsafe delegate*<void>* rr;
-	internal static unsafe delegate*<void>* rv;
-	internal static ulong rs;
+	internal static bool perProcessInitialized;
+	internal static bool nativeInitialized;
+	internal static bool nativeInitializedByModuleConstructor;
+	internal static bool defaultDomainInitialized;
+	internal static int domainCount;
+	internal static unsafe delegate*<void>* __onexitbegin_m;
+	internal static unsafe delegate*<void>* __onexitend_m;
+	internal static ulong __exit_list_size_m;
 
 	/// <summary>
 	/// The module constructor: what loading the native module did. KERNEL32.dll is the stand-in native library here.
@@ -34,7 +34,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void* vo(ulong size)
+	internal static unsafe void* AllocateLargeBlock(ulong size)
 	{
 		// 31 bytes to align to 32 and 8 more for the raw pointer kept just before the aligned one.
 		byte* raw = (byte*)@new(size + 39UL);
@@ -43,27 +43,27 @@ internal partial class Module1
 		return aligned;
 	}
 
-	internal static bool vx()
+	internal static bool HasPerProcessInitializers()
 	{
 		// This module has no per-process initializers of its own.
 		return false;
 	}
 
-	internal static bool vy()
+	internal static bool HasNativeInitializers()
 	{
 		// The native initializer is the security cookie that EncodePointer and DecodePointer use.
 		return true;
 	}
 
-	internal static unsafe void wb()
+	internal static unsafe void EnterDefaultDomain()
 	{
 		KeepAliveCallback(null);
-		pp = true;
+		defaultDomainInitialized = true;
 	}
 
-	internal static unsafe void wp(LanguageSupport* handleCookie)
+	internal static unsafe void InitializeStages(LanguageSupport* handleCookie)
 	{
-		go* handle = (go*)handleCookie;
+		gcroot* handle = (gcroot*)handleCookie;
 		SetHandleString(handle, "The C++ module failed to load during vtable initialization.\n");
 		vtableProgress = Progress.Started;
 		// Managed code has no native vtables to fix up.
@@ -79,14 +79,14 @@ internal partial class Module1
 			__scrt_current_native_startup_state = __scrt_native_startup_state.initializing;
 			__security_init_cookie();
 			__scrt_current_native_startup_state = __scrt_native_startup_state.initialized;
-			px = true;
-			pu = true;
+			nativeInitialized = true;
+			nativeInitializedByModuleConstructor = true;
 		}
 		nativeProgress = Progress.Finished;
 		SetHandleString(handle, "The C++ module failed to load during process initialization.\n");
 		processProgress = Progress.Started;
 		_initatexit_m();
-		pr = true;
+		perProcessInitialized = true;
 		processProgress = Progress.Finished;
 		SetHandleString(handle, "The C++ module failed to load during appdomain initialization.\n");
 		domainProgress = Progress.Started;
@@ -97,13 +97,13 @@ internal partial class Module1
 		RegisterUninitializer(handleCookie);
 	}
 
-	internal static unsafe void ws()
+	internal static unsafe void UninitializeDefaultDomain()
 	{
 		if (IsInitialized())
 			NativeExitCallback(null);
 	}
 
-	internal static unsafe void xe(object value)
+	internal static unsafe void StoreLockObject(object value)
 	{
 		if (lockHandle == null)
 		{
@@ -114,13 +114,13 @@ internal partial class Module1
 		handle.Target = value;
 	}
 
-	internal static object xf()
+	internal static object GetLockObject()
 	{
 		object handle = GetLockHandle();
 		return handle == null ? null : ((GCHandle)handle).Target;
 	}
 
-	internal static unsafe void xg()
+	internal static unsafe void DestroyLockObject()
 	{
 		if (lockHandle == null)
 			return;
@@ -135,7 +135,7 @@ internal partial class Module1
 
 	internal static unsafe void _exit_callback()
 	{
-		RunExitList(ref rr, ref rv, ref rs);
+		RunExitList(ref __onexitbegin_m, ref __onexitend_m, ref __exit_list_size_m);
 	}
 
 	internal static unsafe void RunExitList(ref delegate*<void>* begin, ref delegate*<void>* end, ref ulong size)

@@ -8,7 +8,7 @@ using System.Runtime.Versioning;
 using System.Security;
 using System.Security.Permissions;
 using System.Threading;
-using c;
+using CrtImplementationDetails;
 
 internal partial class Module1
 {
@@ -599,54 +599,54 @@ internal partial class Module1
 		opj_set_default_decoder_parameters(parameters);
 	}
 
-	internal static unsafe void DestructPair(std.db* p0)
+	internal static unsafe void DestructPair(std._Compressed_pair* p0)
 	{
 	}
 
-	internal static unsafe void DestructOtherPair(std.dc* p0)
+	internal static unsafe void DestructOtherPair(std._Other_compressed_pair* p0)
 	{
 	}
 
-	internal static unsafe void DestructString(std.dd* p0)
+	internal static unsafe void DestructString(std._String_val* p0)
 	{
 	}
 
-	internal static unsafe void DestructBuffer(std.dd._Bxty* p0)
+	internal static unsafe void DestructBuffer(std._String_val._Bxty* p0)
 	{
 	}
 
-	internal static unsafe std.dg* CopyAllocator(std.dg* p0, std.dg* p1)
+	internal static unsafe std.allocator* CopyAllocator(std.allocator* p0, std.allocator* p1)
 	{
 		return p0;
 	}
 
-	internal static unsafe std.dd* GetPairString(std.db* p0)
+	internal static unsafe std._String_val* GetPairString(std._Compressed_pair* p0)
 	{
 		// These accessors all return p0's own address, so both the string and the allocator are
 		// addressed at offset zero of the pair.
-		return (std.dd*)p0;
+		return (std._String_val*)p0;
 	}
 
-	internal static unsafe std.dd* GetPairStringConst(std.db* p0)
+	internal static unsafe std._String_val* GetPairStringConst(std._Compressed_pair* p0)
 	{
-		return (std.dd*)p0;
+		return (std._String_val*)p0;
 	}
 
-	internal static unsafe std.dg* GetPairAllocator(std.db* p0)
+	internal static unsafe std.allocator* GetPairAllocator(std._Compressed_pair* p0)
 	{
-		return (std.dg*)p0;
+		return (std.allocator*)p0;
 	}
 
-	internal static unsafe std.dg* GetPairAllocatorConst(std.db* p0)
+	internal static unsafe std.allocator* GetPairAllocatorConst(std._Compressed_pair* p0)
 	{
-		return (std.dg*)p0;
+		return (std.allocator*)p0;
 	}
 
-	internal static unsafe void ClearPair(std.db* p0)
+	internal static unsafe void ClearPair(std._Compressed_pair* p0)
 	{
 	}
 
-	internal static unsafe ulong GetMaxSize(std.bw* p0)
+	internal static unsafe ulong GetMaxSize(std.basic_string* p0)
 	{
 		// This is 2^63 - 1, or 9223372036854775807. It is below the ulong.MaxValue returned by
 		// GetAllocatorMaxSize, so taking the minimum of the two yields this value.
@@ -660,14 +660,14 @@ internal partial class Module1
 		return *p0 >= *p1 ? p0 : p1;
 	}
 
-	internal static unsafe sbyte* AllocateChars(std.dg* p0, ulong p1)
+	internal static unsafe sbyte* AllocateChars(std.allocator* p0, ulong p1)
 	{
 		void* ptr;
-		// Requests of 4096 bytes or more go through vo, and 1 to 4095 bytes go through @new. A
-		// zero request returns null without allocating, so null here does not mean the allocation
-		// failed.
+		// Requests of 4096 bytes or more go through AllocateLargeBlock, and 1 to 4095 bytes go
+		// through @new. A zero request returns null without allocating, so null here does not mean
+		// the allocation failed.
 		if (p1 >= 4096UL)
-			ptr = vo(p1);
+			ptr = AllocateLargeBlock(p1);
 		else if (p1 != 0UL)
 			ptr = @new(p1);
 		else
@@ -675,27 +675,27 @@ internal partial class Module1
 		return (sbyte*)ptr;
 	}
 
-	internal static unsafe std.dd* GetOtherPairString(std.dc* p0)
+	internal static unsafe std._String_val* GetOtherPairString(std._Other_compressed_pair* p0)
 	{
-		return (std.dd*)p0;
+		return (std._String_val*)p0;
 	}
 
-	internal static unsafe std.dd* GetOtherPairStringConst(std.dc* p0)
+	internal static unsafe std._String_val* GetOtherPairStringConst(std._Other_compressed_pair* p0)
 	{
-		return (std.dd*)p0;
+		return (std._String_val*)p0;
 	}
 
-	internal static unsafe std.dg* GetOtherPairAllocator(std.dc* p0)
+	internal static unsafe std.allocator* GetOtherPairAllocator(std._Other_compressed_pair* p0)
 	{
-		return (std.dg*)p0;
+		return (std.allocator*)p0;
 	}
 
-	internal static unsafe std.dg* GetOtherPairAllocatorConst(std.dc* p0)
+	internal static unsafe std.allocator* GetOtherPairAllocatorConst(std._Other_compressed_pair* p0)
 	{
-		return (std.dg*)p0;
+		return (std.allocator*)p0;
 	}
 
-	internal static unsafe ulong GetAllocatorMaxSize(std.dg* __unnamed000)
+	internal static unsafe ulong GetAllocatorMaxSize(std.allocator* __unnamed000)
 	{
 		return ulong.MaxValue;
 	}
@@ -716,30 +716,30 @@ internal partial class Module1
 		return p0;
 	}
 
-	internal static unsafe void DestroyPointer(std.dg* p0, sbyte** p1)
+	internal static unsafe void DestroyPointer(std.allocator* p0, sbyte** p1)
 	{
 	}
 
-	internal static unsafe void ConstructPointer(std.dg* p0, sbyte** p1, sbyte** p2)
+	internal static unsafe void ConstructPointer(std.allocator* p0, sbyte** p1, sbyte** p2)
 	{
 		*(long*)p1 = *(long*)p2;
 	}
 
 	internal static unsafe void* AllocateAligned(ulong p0)
 	{
-		// This uses the same thresholds as AllocateChars: 4096 or more through vo, 1 to 4095
-		// through @new, and zero gives null.
+		// This uses the same thresholds as AllocateChars: 4096 or more through AllocateLargeBlock,
+		// 1 to 4095 through @new, and zero gives null.
 		if (p0 >= 4096UL)
-			return vo(p0);
+			return AllocateLargeBlock(p0);
 		return p0 != 0UL ? @new(p0) : (void*)null;
 	}
 
-	internal static unsafe std.dd._Bxty* GetBuffer(std.dd._Bxty* p0)
+	internal static unsafe std._String_val._Bxty* GetBuffer(std._String_val._Bxty* p0)
 	{
 		return p0;
 	}
 
-	internal static unsafe std.dg* ForwardAllocator(std.dg* p0)
+	internal static unsafe std.allocator* ForwardAllocator(std.allocator* p0)
 	{
 		return p0;
 	}
@@ -1131,9 +1131,10 @@ internal partial class Module1
 	internal static bool IsNativeInitializationNeeded()
 	{
 		int num;
-		// && binds tighter than ||. The result is true when vx() holds and pr is clear, or when
-		// vy() holds, px is clear and native startup is still uninitialized.
-		if (vx() && !pr || vy() && !px && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)
+		// && binds tighter than ||. The result is true when HasPerProcessInitializers() holds and
+		// perProcessInitialized is clear, or when HasNativeInitializers() holds, nativeInitialized is
+		// clear and native startup is still uninitialized.
+		if (HasPerProcessInitializers() && !perProcessInitialized || HasNativeInitializers() && !nativeInitialized && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)
 			num = 1;
 		else
 			num = 0;
@@ -1143,7 +1144,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsInitialized()
 	{
-		return pp;
+		return defaultDomainInitialized;
 	}
 
 	internal static void ResetAppDomainInitialized()
@@ -1184,11 +1185,12 @@ internal partial class Module1
 	[SecuritySafeCritical]
 	internal static unsafe void InitializeDefaultDomain(LanguageSupport* handleCookie)
 	{
-		// The message is set before wb runs, so a failure inside wb reports this stage.
-		SetHandleString((go*)handleCookie, 
+		// The message is set before EnterDefaultDomain runs, so a failure inside it reports this
+		// stage.
+		SetHandleString((gcroot*)handleCookie, 
 			"The C++ module failed to load while attempting to initialize the " +
 			"default appdomain.\n");
-		wb();
+		EnterDefaultDomain();
 	}
 
 	[DebuggerStepThrough]
@@ -1197,7 +1199,7 @@ internal partial class Module1
 	{
 		// The message is set before registering, so a failure during registration reports this
 		// stage.
-		SetHandleString((go*)handleCookie, "The C++ module failed to load during registration for the " +
+		SetHandleString((gcroot*)handleCookie, "The C++ module failed to load during registration for the " +
 			"unload events.\n");
 		RegisterModuleUninitializer(OnDomainUnload);
 	}
@@ -1212,19 +1214,19 @@ internal partial class Module1
 	internal static unsafe int NativeExitCallback(void* cookie)
 	{
 		_exit_callback();
-		// Clearing pr and px and resetting the startup state re-arms the conditions that
-		// IsNativeInitializationNeeded tests.
-		pr = false;
-		if (pu)
+		// Clearing perProcessInitialized and nativeInitialized and resetting the startup state
+		// re-arms the conditions that IsNativeInitializationNeeded tests.
+		perProcessInitialized = false;
+		if (nativeInitializedByModuleConstructor)
 		{
-			// _cexit runs only while pu is set. pu is cleared afterwards, so a repeated callback
-			// does not run it a second time.
+			// _cexit runs only while nativeInitializedByModuleConstructor is set. It is cleared
+			// afterwards, so a repeated callback does not run it a second time.
 			_cexit();
 			__scrt_current_native_startup_state = 
 				__scrt_native_startup_state.uninitialized;
-			pu = false;
+			nativeInitializedByModuleConstructor = false;
 		}
-		px = false;
+		nativeInitialized = false;
 		return 0;
 	}
 
@@ -1237,13 +1239,14 @@ internal partial class Module1
 		// Nothing happens if the domain never finished initializing.
 		if (appDomainInitialized == 0 || Interlocked.Exchange(ref exitHandlerEntered, 1) != 0)
 			return;
-		// The decrement happens before the callbacks run. ws runs only for the caller whose
-		// decrement brought ps to exactly zero, and it is skipped if the callbacks throw.
-		bool flag = Interlocked.Decrement(ref ps) == 0;
+		// The decrement happens before the callbacks run. UninitializeDefaultDomain runs only for
+		// the caller whose decrement brought domainCount to exactly zero, and it is skipped if the
+		// callbacks throw.
+		bool flag = Interlocked.Decrement(ref domainCount) == 0;
 		RunAppExitCallbacks();
 		if (!flag)
 			return;
-		ws();
+		UninitializeDefaultDomain();
 	}
 
 	[DebuggerStepThrough]
@@ -1254,12 +1257,12 @@ internal partial class Module1
 		try
 		{
 			// This uses the same order as OnDomainUnload. It is reached only when Initialize
-			// failed after raising ps.
-			bool flag = Interlocked.Decrement(ref ps) == 0;
+			// failed after raising domainCount.
+			bool flag = Interlocked.Decrement(ref domainCount) == 0;
 			RunAppExitCallbacks();
 			if (!flag)
 				return;
-			ws();
+			UninitializeDefaultDomain();
 		}
 		catch (Exception ex)
 		{
@@ -1278,14 +1281,14 @@ internal partial class Module1
 	[SecurityCritical]
 	internal static unsafe LanguageSupport* ConstructLanguageSupport(LanguageSupport* p0)
 	{
-		AllocHandle((go*)p0);
+		AllocHandle((gcroot*)p0);
 		return p0;
 	}
 
 	[SecurityCritical]
 	internal static unsafe void DestroyLanguageSupport(LanguageSupport* p0)
 	{
-		FreeHandle((go*)p0);
+		FreeHandle((gcroot*)p0);
 	}
 
 	[DebuggerStepThrough]
@@ -1300,7 +1303,7 @@ internal partial class Module1
 			// This is the fallback message. InitializeDefaultDomain and RegisterUninitializer
 			// overwrite it before doing their own work, so a failure reports the stage that was
 			// running.
-			SetHandleString((go*)handleCookie, "The C++ module failed to load.\n");
+			SetHandleString((gcroot*)handleCookie, "The C++ module failed to load.\n");
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
@@ -1309,20 +1312,21 @@ internal partial class Module1
 			{
 				// The increment and the flag are set inside the finally block of a constrained
 				// region, so a thread abort cannot fall between them. The flag is therefore true
-				// exactly when ps was raised, and the decrement in CleanupOnFailure pairs with it.
-				Interlocked.Increment(ref ps);
+				// exactly when domainCount was raised, and the decrement in CleanupOnFailure pairs
+				// with it.
+				Interlocked.Increment(ref domainCount);
 				flag = true;
 			}
-			wp(handleCookie);
+			InitializeStages(handleCookie);
 		}
 		catch (Exception ex)
 		{
-			// Cleanup runs only if ps was raised, since decrementing without a matching increment
-			// would unbalance the count. The thrown exception carries the handle string, which
-			// names the last stage that set a message.
+			// Cleanup runs only if domainCount was raised, since decrementing without a matching
+			// increment would unbalance the count. The thrown exception carries the handle string,
+			// which names the last stage that set a message.
 			if (flag)
 				CleanupOnFailure(handleCookie, ex);
-			ThrowModuleLoadException(GetHandleString((go*)handleCookie), ex);
+			ThrowModuleLoadException(GetHandleString((gcroot*)handleCookie), ex);
 		}
 		catch
 		{
@@ -1330,12 +1334,12 @@ internal partial class Module1
 			// code, so no inner exception can be attached.
 			if (flag)
 				CleanupOnFailure(handleCookie, null);
-			ThrowModuleLoadException(GetHandleString((go*)handleCookie), (Exception)null);
+			ThrowModuleLoadException(GetHandleString((gcroot*)handleCookie), (Exception)null);
 		}
 	}
 
 	[SecuritySafeCritical]
-	internal static unsafe string GetHandleString(go* handleCookie)
+	internal static unsafe string GetHandleString(gcroot* handleCookie)
 	{
 		// The cookie's first pointer-sized word holds the GCHandle as an IntPtr. FreeHandle zeroes
 		// that word, and GCHandle.FromIntPtr throws on zero, so neither Get nor Set may follow
@@ -1346,7 +1350,7 @@ internal partial class Module1
 
 	[SecurityCritical]
 	[DebuggerStepThrough]
-	internal static unsafe go* SetHandleString(go* p0, string p1)
+	internal static unsafe gcroot* SetHandleString(gcroot* p0, string p1)
 	{
 		IntPtr ptr = (IntPtr)(long)*(uint**)p0;
 		GCHandle handle = GCHandle.FromIntPtr(ptr);
@@ -1356,7 +1360,7 @@ internal partial class Module1
 
 	[SecurityCritical]
 	[DebuggerStepThrough]
-	internal static unsafe void FreeHandle(go* p0)
+	internal static unsafe void FreeHandle(gcroot* p0)
 	{
 		IntPtr ptr = (IntPtr)(long)*(uint**)p0;
 		// Zeroing the slot after Free makes any later lookup throw instead of resolving a freed
@@ -1367,7 +1371,7 @@ internal partial class Module1
 
 	[SecuritySafeCritical]
 	[DebuggerStepThrough]
-	internal static unsafe go* AllocHandle(go* p0)
+	internal static unsafe gcroot* AllocHandle(gcroot* p0)
 	{
 		// The handle is allocated with a null target, and SetHandleString fills it in later. It is
 		// a normal handle, not a pinned one: the string stays alive without its address being
@@ -1394,7 +1398,7 @@ internal partial class Module1
 	internal static unsafe void SetLockObject(object value)
 	{
 		lockHandle = null;
-		xe(value);
+		StoreLockObject(value);
 	}
 
 	[DebuggerStepThrough]
@@ -1403,7 +1407,7 @@ internal partial class Module1
 	internal static bool IsLockInitialized()
 	{
 		int num;
-		if (xf() == null)
+		if (GetLockObject() == null)
 			num = 0;
 		else
 			num = 1;
@@ -1428,26 +1432,26 @@ internal partial class Module1
 	[SecurityCritical]
 	internal static void RemoveLockReference()
 	{
-		// Each call must pair with an earlier AddLockReference. xg runs only when the count
-		// returns to exactly zero.
+		// Each call must pair with an earlier AddLockReference. DestroyLockObject runs only when the
+		// count returns to exactly zero.
 		lockCount = lockCount + -1;
 		if (lockCount != 0)
 			return;
-		xg();
+		DestroyLockObject();
 	}
 
 	[SecurityCritical]
 	[DebuggerStepThrough]
 	internal static void EnterLock()
 	{
-		System.Threading.Monitor.Enter(xf());
+		System.Threading.Monitor.Enter(GetLockObject());
 	}
 
 	[DebuggerStepThrough]
 	[SecurityCritical]
 	internal static void ExitLock()
 	{
-		System.Threading.Monitor.Exit(xf());
+		System.Threading.Monitor.Exit(GetLockObject());
 	}
 
 	[SecurityCritical]
@@ -1508,12 +1512,12 @@ internal partial class Module1
 		if (InitializeLock() == flag)
 		{
 			IntPtr ptr = Marshal.AllocHGlobal(256);
-			rr = (delegate*<void>*)EncodePointer(ptr.ToPointer());
-			rv = rr;
+			__onexitbegin_m = (delegate*<void>*)EncodePointer(ptr.ToPointer());
+			__onexitend_m = __onexitbegin_m;
 			// At 8 bytes per pointer, 256 bytes hold 32 slots. Begin equal to end marks an empty
 			// list. Both pointers are stored encoded and must go through DecodePointer before they
 			// are dereferenced.
-			rs = 32UL;
+			__exit_list_size_m = 32UL;
 			num = 1;
 		}
 		return num;

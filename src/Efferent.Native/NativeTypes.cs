@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 // Where native code reads a struct, its layout is the Debian library's on 64-bit Linux; opaque ones are empty.
 
-internal unsafe struct go
+internal unsafe struct gcroot
 {
 	// The GCHandle of the string, as a pointer-sized word.
 	internal void* handle;
@@ -114,14 +114,14 @@ namespace std
 	internal struct _Container_base0 { }
 	internal unsafe struct _Container_base12 { internal void* _Myproxy; }
 	internal unsafe struct _Iterator_base12 { internal void* _Myproxy; }
-	internal struct bw { }
-	internal struct db { }
-	internal struct dc { }
-	internal struct dd { internal struct _Bxty { } }
-	internal struct dg { }
+	internal struct basic_string { }
+	internal struct _Compressed_pair { }
+	internal struct _Other_compressed_pair { }
+	internal struct _String_val { internal struct _Bxty { } }
+	internal struct allocator { }
 }
 
-namespace c
+namespace CrtImplementationDetails
 {
 	internal enum Progress
 	{
@@ -132,7 +132,7 @@ namespace c
 
 	internal struct LanguageSupport
 	{
-		internal go handle;
+		internal gcroot handle;
 	}
 
 	internal class ModuleLoadException : Exception

@@ -1,4 +1,4 @@
-using c;
+using CrtImplementationDetails;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -26,20 +26,20 @@ public unsafe class ModuleTests
 		Assert.Equal(1, Module1.appDomainInitialized);
 		Assert.All(new[] { Module1.vtableProgress, Module1.nativeProgress, Module1.processProgress, Module1.domainProgress },
 			p => Assert.Equal(Progress.Finished, p));
-		Assert.True(Module1.IsInitialized() && Module1.perDomainInitialized && Module1.pr && Module1.pu);
+		Assert.True(Module1.IsInitialized() && Module1.perDomainInitialized && Module1.perProcessInitialized && Module1.nativeInitializedByModuleConstructor);
 		Assert.Equal(__scrt_native_startup_state.initialized, Module1.__scrt_current_native_startup_state);
 	}
 
 	[Fact]
 	public void FailingStageRaisesItsMessage()
 	{
-		int domains = Module1.ps;
+		int domains = Module1.domainCount;
 		Module1.__scrt_native_dllmain_reason = 1; // DllMain's process attach: under the loader lock
 		var e = Assert.Throws<ModuleLoadException>(Initialize);
 		Module1.__scrt_native_dllmain_reason = uint.MaxValue;
 		Assert.Equal("The C++ module failed to load during native initialization.\n", e.Message);
 		Assert.IsType<InvalidOperationException>(e.InnerException);
-		Assert.Equal(domains, Module1.ps);
+		Assert.Equal(domains, Module1.domainCount);
 		Assert.Equal(Progress.Started, Module1.nativeProgress);
 		Module1.nativeProgress = Progress.Finished;
 	}
@@ -47,18 +47,18 @@ public unsafe class ModuleTests
 	[Fact]
 	public void UnloadActsOnceAndTheLastEndsNativeState()
 	{
-		int domains = Module1.ps;
-		Module1.ps = 1;
+		int domains = Module1.domainCount;
+		Module1.domainCount = 1;
 		Module1.OnDomainUnload(null, EventArgs.Empty);
 		Module1.OnDomainUnload(null, EventArgs.Empty);
-		Assert.Equal(0, Module1.ps);
-		Assert.False(Module1.pu || Module1.pr || Module1.px);
+		Assert.Equal(0, Module1.domainCount);
+		Assert.False(Module1.nativeInitializedByModuleConstructor || Module1.perProcessInitialized || Module1.nativeInitialized);
 		Assert.Equal(__scrt_native_startup_state.uninitialized, Module1.__scrt_current_native_startup_state);
-		Assert.True(Module1.rr == null && Module1.__onexitbegin_app_domain == null);
+		Assert.True(Module1.__onexitbegin_m == null && Module1.__onexitbegin_app_domain == null);
 		Module1.ResetExitHandlerEntered();
 		Initialize();
-		Assert.True(Module1.pu && Module1.rr != null);
-		Module1.ps = domains;
+		Assert.True(Module1.nativeInitializedByModuleConstructor && Module1.__onexitbegin_m != null);
+		Module1.domainCount = domains;
 	}
 
 	[Fact]
@@ -71,7 +71,7 @@ public unsafe class ModuleTests
 		Assert.True(Module1.IsLockInitialized());
 		Module1.lockCount = 1;
 		Module1.RemoveLockReference();
-		Assert.True(Module1.lockHandle == null && Module1.xf() == null);
+		Assert.True(Module1.lockHandle == null && Module1.GetLockObject() == null);
 		Assert.False(Module1.TryEnterLock());
 		Module1.AddLockReference();
 		Assert.Equal(1, Module1.lockCount);
@@ -83,12 +83,12 @@ public unsafe class ModuleTests
 	public void AtExitListsCreateOrReferenceTheLock()
 	{
 		int count = Module1.lockCount;
-		Module1.xg();
+		Module1.DestroyLockObject();
 		Module1.lockCount = 0;
 		Assert.Equal(1, Module1._initatexit_m());
 		Assert.Equal(1, Module1.lockCount);
-		Assert.Equal(32UL, Module1.rs);
-		Assert.True(Module1.rr == Module1.rv && Module1.DecodePointer(Module1.rr) != Module1.rr);
+		Assert.Equal(32UL, Module1.__exit_list_size_m);
+		Assert.True(Module1.__onexitbegin_m == Module1.__onexitend_m && Module1.DecodePointer(Module1.__onexitbegin_m) != Module1.__onexitbegin_m);
 		Assert.Equal(1, Module1._initatexit_app_domain());
 		Assert.Equal(2, Module1.lockCount);
 		Assert.Equal(32UL, Module1.__exit_list_size_app_domain);
@@ -113,7 +113,7 @@ public unsafe class ModuleTests
 	[Fact]
 	public void HandleStringIsGoneAfterFreeHandle()
 	{
-		go* cookie = stackalloc go[1];
+		gcroot* cookie = stackalloc gcroot[1];
 		Module1.AllocHandle(cookie);
 		Module1.SetHandleString(cookie, "stage");
 		Assert.Equal("stage", Module1.GetHandleString(cookie));
