@@ -64,368 +64,368 @@ internal partial class Module1
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe void opj_set_default_decoder_parameters(opj_dparameters* p0);
+	internal static extern unsafe void opj_set_default_decoder_parameters(opj_dparameters* parameters);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe opj_dinfo* opj_create_decompress(CODEC_FORMAT p0);
+	internal static extern unsafe opj_dinfo* opj_create_decompress(CODEC_FORMAT format);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe int cio_tell(opj_cio* p0);
+	internal static extern unsafe int cio_tell(opj_cio* cio);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe opj_image* opj_image_create(int p0, 
-		opj_image_comptparm* p1, COLOR_SPACE p2);
+	internal static extern unsafe opj_image* opj_image_create(int numcmpts, 
+		opj_image_comptparm* cmptparms, COLOR_SPACE clrspc);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe opj_event_mgr* opj_set_event_mgr(opj_common_struct* p0, 
-		opj_event_mgr* p1, void* p2);
+	internal static extern unsafe opj_event_mgr* opj_set_event_mgr(opj_common_struct* cinfo, 
+		opj_event_mgr* e, void* context);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe void opj_setup_encoder(opj_cinfo* p0, 
-		opj_cparameters* p1, opj_image* p2);
+	internal static extern unsafe void opj_setup_encoder(opj_cinfo* cinfo, 
+		opj_cparameters* parameters, opj_image* image);
 
 	[DllImport("dcmqnative", EntryPoint = "opj1_decode"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe opj_image* opj_decode(opj_dinfo* p0, opj_cio* p1);
+	internal static extern unsafe opj_image* opj_decode(opj_dinfo* dinfo, opj_cio* cio);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void opj_setup_decoder(opj_dinfo* p0, 
-		opj_dparameters* p1);
+	internal static extern unsafe void opj_setup_decoder(opj_dinfo* dinfo, 
+		opj_dparameters* parameters);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe int opj_encode(opj_cinfo* p0, opj_cio* p1, 
-		opj_image* p2, sbyte* p3);
+	internal static extern unsafe int opj_encode(opj_cinfo* cinfo, opj_cio* cio, 
+		opj_image* image, sbyte* index);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void opj_cio_close(opj_cio* p0);
+	internal static extern unsafe void opj_cio_close(opj_cio* cio);
 
 	[DllImport("dcmqnative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void __ExceptionPtrDestroy(void* p0);
+	internal static extern unsafe void __ExceptionPtrDestroy(void* exceptionPtr);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe void delete(void* p0, ulong p1);
+	internal static extern unsafe void delete(void* block, ulong size);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe void opj_image_destroy(opj_image* p0);
+	internal static extern unsafe void opj_image_destroy(opj_image* image);
 
 	[DllImport("dcmqnative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void __std_exception_copy(__std_exception_data* p0, 
-		__std_exception_data* p1);
+	internal static extern unsafe void __std_exception_copy(__std_exception_data* source, 
+		__std_exception_data* destination);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe void opj_destroy_compress(opj_cinfo* p0);
+	internal static extern unsafe void opj_destroy_compress(opj_cinfo* cinfo);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe void opj_destroy_decompress(opj_dinfo* p0);
+	internal static extern unsafe void opj_destroy_decompress(opj_dinfo* dinfo);
 
 	[DllImport("dcmqnative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void __ExceptionPtrCopy(void* p0, void* p1);
+	internal static extern unsafe void __ExceptionPtrCopy(void* destination, void* source);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void* @new(ulong p0);
+	internal static extern unsafe void* @new(ulong size);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe opj_cinfo* opj_create_compress(CODEC_FORMAT p0);
+	internal static extern unsafe opj_cinfo* opj_create_compress(CODEC_FORMAT format);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe opj_cio* opj_cio_open(opj_common_struct* p0, byte* p1, 
-		int p2);
+	internal static extern unsafe opj_cio* opj_cio_open(opj_common_struct* cinfo, byte* buffer, 
+		int length);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void DeallocateBytes(void* p0, ulong p1);
+	internal static extern unsafe void DeallocateBytes(void* block, ulong size);
 
 	[DllImport("dcmqnative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void __std_exception_destroy(__std_exception_data* p0);
+	internal static extern unsafe void __std_exception_destroy(__std_exception_data* data);
 
 	[DllImport("libcharls.so.2"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe charls.ApiResult JpegLsDecode(void* p0, ulong p1, 
-		void* p2, ulong p3, JlsParameters* p4, sbyte* p5);
+	internal static extern unsafe charls.ApiResult JpegLsDecode(void* destination, ulong destinationLength, 
+		void* source, ulong sourceLength, JlsParameters* parameters, sbyte* errorMessage);
 
 	[DllImport("libcharls.so.2"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe charls.ApiResult JpegLsEncode(void* p0, ulong p1, 
-		ulong* p2, void* p3, ulong p4, JlsParameters* p5, sbyte* p6);
+	internal static extern unsafe charls.ApiResult JpegLsEncode(void* destination, ulong destinationLength, 
+		ulong* bytesWritten, void* source, ulong sourceLength, JlsParameters* parameters, sbyte* errorMessage);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe int jpeg12_resync_to_restart(jpeg_decompress_struct* p0, 
-		int p1);
+	internal static extern unsafe int jpeg12_resync_to_restart(jpeg_decompress_struct* dinfo, 
+		int desired);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe jpeg_error_mgr* jpeg12_std_error(jpeg_error_mgr* p0);
+	internal static extern unsafe jpeg_error_mgr* jpeg12_std_error(jpeg_error_mgr* err);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe int jpeg12_read_header(jpeg_decompress_struct* p0, 
-		int p1);
+	internal static extern unsafe int jpeg12_read_header(jpeg_decompress_struct* dinfo, 
+		int require_image);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void jpeg12_simple_lossless(jpeg_compress_struct* p0, 
-		int p1, int p2);
+	internal static extern unsafe void jpeg12_simple_lossless(jpeg_compress_struct* cinfo, 
+		int predictor, int point_transform);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void jpeg12_set_defaults(jpeg_compress_struct* p0);
+	internal static extern unsafe void jpeg12_set_defaults(jpeg_compress_struct* cinfo);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void jpeg12_start_compress(jpeg_compress_struct* p0, 
-		int p1);
+	internal static extern unsafe void jpeg12_start_compress(jpeg_compress_struct* cinfo, 
+		int write_all_tables);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe void jpeg12_CreateDecompress(jpeg_decompress_struct* p0, 
-		int p1, ulong p2);
+	internal static extern unsafe void jpeg12_CreateDecompress(jpeg_decompress_struct* dinfo, 
+		int version, ulong structSize);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe void jpeg12_destroy_compress(jpeg_compress_struct* p0);
+	internal static extern unsafe void jpeg12_destroy_compress(jpeg_compress_struct* cinfo);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe int jpeg12_start_decompress(jpeg_decompress_struct* p0);
+	internal static extern unsafe int jpeg12_start_decompress(jpeg_decompress_struct* dinfo);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void jpeg12_finish_compress(jpeg_compress_struct* p0);
+	internal static extern unsafe void jpeg12_finish_compress(jpeg_compress_struct* cinfo);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void jpeg12_set_quality(jpeg_compress_struct* p0, 
-		int p1, int p2);
+	internal static extern unsafe void jpeg12_set_quality(jpeg_compress_struct* cinfo, 
+		int quality, int force_baseline);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void jpeg12_CreateCompress(jpeg_compress_struct* p0, 
-		int p1, ulong p2);
+	internal static extern unsafe void jpeg12_CreateCompress(jpeg_compress_struct* cinfo, 
+		int version, ulong structSize);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void jpeg12_calc_output_dimensions(
-		jpeg_decompress_struct* p0);
+		jpeg_decompress_struct* dinfo);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe void jpeg12_set_colorspace(jpeg_compress_struct* p0, 
-		J_COLOR_SPACE p1);
+	internal static extern unsafe void jpeg12_set_colorspace(jpeg_compress_struct* cinfo, 
+		J_COLOR_SPACE in_color_space);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe void jpeg12_simple_progression(jpeg_compress_struct* p0);
+	internal static extern unsafe void jpeg12_simple_progression(jpeg_compress_struct* cinfo);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe uint jpeg12_read_scanlines(jpeg_decompress_struct* p0, 
-		short** p1, uint p2);
+	internal static extern unsafe uint jpeg12_read_scanlines(jpeg_decompress_struct* dinfo, 
+		short** scanlines, uint max_lines);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe uint jpeg12_write_scanlines(jpeg_compress_struct* p0, 
-		short** p1, uint p2);
+	internal static extern unsafe uint jpeg12_write_scanlines(jpeg_compress_struct* cinfo, 
+		short** scanlines, uint num_lines);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe void jpeg12_destroy_decompress(
-		jpeg_decompress_struct* p0);
+		jpeg_decompress_struct* dinfo);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe void jpeg16_calc_output_dimensions(
-		jpeg_decompress_struct* p0);
+		jpeg_decompress_struct* dinfo);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe int jpeg16_start_decompress(jpeg_decompress_struct* p0);
+	internal static extern unsafe int jpeg16_start_decompress(jpeg_decompress_struct* dinfo);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void jpeg16_simple_progression(jpeg_compress_struct* p0);
+	internal static extern unsafe void jpeg16_simple_progression(jpeg_compress_struct* cinfo);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe uint jpeg16_write_scanlines(jpeg_compress_struct* p0, 
-		ushort** p1, uint p2);
+	internal static extern unsafe uint jpeg16_write_scanlines(jpeg_compress_struct* cinfo, 
+		ushort** scanlines, uint num_lines);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe void jpeg16_set_defaults(jpeg_compress_struct* p0);
+	internal static extern unsafe void jpeg16_set_defaults(jpeg_compress_struct* cinfo);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	internal static extern unsafe void jpeg16_destroy_decompress(
-		jpeg_decompress_struct* p0);
+		jpeg_decompress_struct* dinfo);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe uint jpeg16_read_scanlines(jpeg_decompress_struct* p0, 
-		ushort** p1, uint p2);
+	internal static extern unsafe uint jpeg16_read_scanlines(jpeg_decompress_struct* dinfo, 
+		ushort** scanlines, uint max_lines);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void jpeg16_start_compress(jpeg_compress_struct* p0, 
-		int p1);
+	internal static extern unsafe void jpeg16_start_compress(jpeg_compress_struct* cinfo, 
+		int write_all_tables);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe void jpeg16_finish_compress(jpeg_compress_struct* p0);
+	internal static extern unsafe void jpeg16_finish_compress(jpeg_compress_struct* cinfo);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe void jpeg16_set_quality(jpeg_compress_struct* p0, 
-		int p1, int p2);
+	internal static extern unsafe void jpeg16_set_quality(jpeg_compress_struct* cinfo, 
+		int quality, int force_baseline);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void jpeg16_set_colorspace(jpeg_compress_struct* p0, 
-		J_COLOR_SPACE p1);
+	internal static extern unsafe void jpeg16_set_colorspace(jpeg_compress_struct* cinfo, 
+		J_COLOR_SPACE in_color_space);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void jpeg16_destroy_compress(jpeg_compress_struct* p0);
+	internal static extern unsafe void jpeg16_destroy_compress(jpeg_compress_struct* cinfo);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe jpeg_error_mgr* jpeg16_std_error(jpeg_error_mgr* p0);
+	internal static extern unsafe jpeg_error_mgr* jpeg16_std_error(jpeg_error_mgr* err);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe void jpeg16_CreateDecompress(jpeg_decompress_struct* p0, 
-		int p1, ulong p2);
+	internal static extern unsafe void jpeg16_CreateDecompress(jpeg_decompress_struct* dinfo, 
+		int version, ulong structSize);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe int jpeg16_read_header(jpeg_decompress_struct* p0, 
-		int p1);
+	internal static extern unsafe int jpeg16_read_header(jpeg_decompress_struct* dinfo, 
+		int require_image);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe void jpeg16_simple_lossless(jpeg_compress_struct* p0, 
-		int p1, int p2);
+	internal static extern unsafe void jpeg16_simple_lossless(jpeg_compress_struct* cinfo, 
+		int predictor, int point_transform);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void jpeg16_CreateCompress(jpeg_compress_struct* p0, 
-		int p1, ulong p2);
+	internal static extern unsafe void jpeg16_CreateCompress(jpeg_compress_struct* cinfo, 
+		int version, ulong structSize);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe int jpeg16_resync_to_restart(jpeg_decompress_struct* p0, 
-		int p1);
+	internal static extern unsafe int jpeg16_resync_to_restart(jpeg_decompress_struct* dinfo, 
+		int desired);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe jpeg_error_mgr* jpeg8_std_error(jpeg_error_mgr* p0);
+	internal static extern unsafe jpeg_error_mgr* jpeg8_std_error(jpeg_error_mgr* err);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe void jpeg8_CreateDecompress(jpeg_decompress_struct* p0, 
-		int p1, ulong p2);
+	internal static extern unsafe void jpeg8_CreateDecompress(jpeg_decompress_struct* dinfo, 
+		int version, ulong structSize);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void jpeg8_calc_output_dimensions(
-		jpeg_decompress_struct* p0);
+		jpeg_decompress_struct* dinfo);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void jpeg8_destroy_decompress(jpeg_decompress_struct* p0);
+	internal static extern unsafe void jpeg8_destroy_decompress(jpeg_decompress_struct* dinfo);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe int jpeg8_read_header(jpeg_decompress_struct* p0, 
-		int p1);
+	internal static extern unsafe int jpeg8_read_header(jpeg_decompress_struct* dinfo, 
+		int require_image);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe int jpeg8_start_decompress(jpeg_decompress_struct* p0);
+	internal static extern unsafe int jpeg8_start_decompress(jpeg_decompress_struct* dinfo);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe void jpeg8_set_defaults(jpeg_compress_struct* p0);
+	internal static extern unsafe void jpeg8_set_defaults(jpeg_compress_struct* cinfo);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe void jpeg8_set_quality(jpeg_compress_struct* p0, 
-		int p1, int p2);
+	internal static extern unsafe void jpeg8_set_quality(jpeg_compress_struct* cinfo, 
+		int quality, int force_baseline);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe uint jpeg8_write_scanlines(jpeg_compress_struct* p0, 
-		byte** p1, uint p2);
+	internal static extern unsafe uint jpeg8_write_scanlines(jpeg_compress_struct* cinfo, 
+		byte** scanlines, uint num_lines);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void jpeg8_start_compress(jpeg_compress_struct* p0, 
-		int p1);
+	internal static extern unsafe void jpeg8_start_compress(jpeg_compress_struct* cinfo, 
+		int write_all_tables);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void jpeg8_finish_compress(jpeg_compress_struct* p0);
+	internal static extern unsafe void jpeg8_finish_compress(jpeg_compress_struct* cinfo);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void jpeg8_CreateCompress(jpeg_compress_struct* p0, 
-		int p1, ulong p2);
+	internal static extern unsafe void jpeg8_CreateCompress(jpeg_compress_struct* cinfo, 
+		int version, ulong structSize);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void jpeg8_destroy_compress(jpeg_compress_struct* p0);
+	internal static extern unsafe void jpeg8_destroy_compress(jpeg_compress_struct* cinfo);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe uint jpeg8_read_scanlines(jpeg_decompress_struct* p0, 
-		byte** p1, uint p2);
+	internal static extern unsafe uint jpeg8_read_scanlines(jpeg_decompress_struct* dinfo, 
+		byte** scanlines, uint max_lines);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void jpeg8_set_colorspace(jpeg_compress_struct* p0, 
-		J_COLOR_SPACE p1);
+	internal static extern unsafe void jpeg8_set_colorspace(jpeg_compress_struct* cinfo, 
+		J_COLOR_SPACE in_color_space);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void jpeg8_simple_lossless(jpeg_compress_struct* p0, 
-		int p1, int p2);
+	internal static extern unsafe void jpeg8_simple_lossless(jpeg_compress_struct* cinfo, 
+		int predictor, int point_transform);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe int jpeg8_resync_to_restart(jpeg_decompress_struct* p0, 
-		int p1);
+	internal static extern unsafe int jpeg8_resync_to_restart(jpeg_decompress_struct* dinfo, 
+		int desired);
 
 	[DllImport("dcmqnative"), MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void jpeg8_simple_progression(jpeg_compress_struct* p0);
+	internal static extern unsafe void jpeg8_simple_progression(jpeg_compress_struct* cinfo);
 
 	[DllImport("dcmqnative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.PreserveSig)]
-	internal static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
+	internal static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* exceptionPointers);
 
 	[DllImport("dcmqnative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
@@ -444,7 +444,7 @@ internal partial class Module1
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[DllImport("dcmqnative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern void Sleep(uint p0);
+	internal static extern void Sleep(uint milliseconds);
 
 	[DllImport("dcmqnative", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.PreserveSig)]
@@ -462,16 +462,16 @@ internal partial class Module1
 		return _Where;
 	}
 
-	internal static unsafe void DestroyExceptionPtr(std.exception_ptr* p0)
+	internal static unsafe void DestroyExceptionPtr(std.exception_ptr* exceptionPtr)
 	{
-		__ExceptionPtrDestroy(p0);
+		__ExceptionPtrDestroy(exceptionPtr);
 	}
 
 	[SpecialName]
-	internal static unsafe std.exception_ptr* CopyExceptionPtr(std.exception_ptr* p0, std.exception_ptr* p1)
+	internal static unsafe std.exception_ptr* CopyExceptionPtr(std.exception_ptr* destination, std.exception_ptr* source)
 	{
-		__ExceptionPtrCopy(p0, p1);
-		return p0;
+		__ExceptionPtrCopy(destination, source);
+		return destination;
 	}
 
 	internal static long MaxLongValue()
@@ -479,12 +479,12 @@ internal partial class Module1
 		return long.MaxValue;
 	}
 
-	internal static unsafe void AssignChar(sbyte* p0, sbyte* p1)
+	internal static unsafe void AssignChar(sbyte* destination, sbyte* source)
 	{
-		*p0 = *p1;
+		*destination = *source;
 	}
 
-	internal static unsafe void DestructContainerBase(std._Container_base0* p0)
+	internal static unsafe void DestructContainerBase(std._Container_base0* container)
 	{
 	}
 
@@ -493,28 +493,28 @@ internal partial class Module1
 	/// is ignored.
 	/// </summary>
 	[SpecialName]
-	internal static unsafe std._Container_base12* ConstructContainerBase(std._Container_base12* p0, 
-		std._Container_base12* __unnamed001)
+	internal static unsafe std._Container_base12* ConstructContainerBase(std._Container_base12* container, 
+		std._Container_base12* other)
 	{
-		*(long*)p0 = 0L;
-		return p0;
+		*(long*)container = 0L;
+		return container;
 	}
 
-	internal static unsafe void AdoptContainer(std._Iterator_base12* p0, std._Container_base12* p1)
+	internal static unsafe void AdoptContainer(std._Iterator_base12* iterator, std._Container_base12* container)
 	{
 		// A null container leaves the iterator's first field unchanged rather than clearing it.
-		if (p1 != null)
-			*(long*)p0 = *(long*)p1;
+		if (container != null)
+			*(long*)iterator = *(long*)container;
 	}
 
-	internal static ulong GetCount(ulong p0)
+	internal static ulong GetCount(ulong count)
 	{
-		return p0;
+		return count;
 	}
 
-	internal static unsafe void* AllocateBytes(ulong p0)
+	internal static unsafe void* AllocateBytes(ulong size)
 	{
-		return @new(p0);
+		return @new(size);
 	}
 
 	internal static unsafe opj_cinfo* Opj_create_compress(CODEC_FORMAT format)
@@ -599,174 +599,174 @@ internal partial class Module1
 		opj_set_default_decoder_parameters(parameters);
 	}
 
-	internal static unsafe void DestructPair(std._Compressed_pair* p0)
+	internal static unsafe void DestructPair(std._Compressed_pair* pair)
 	{
 	}
 
-	internal static unsafe void DestructOtherPair(std._Other_compressed_pair* p0)
+	internal static unsafe void DestructOtherPair(std._Other_compressed_pair* pair)
 	{
 	}
 
-	internal static unsafe void DestructString(std._String_val* p0)
+	internal static unsafe void DestructString(std._String_val* value)
 	{
 	}
 
-	internal static unsafe void DestructBuffer(std._String_val._Bxty* p0)
+	internal static unsafe void DestructBuffer(std._String_val._Bxty* buffer)
 	{
 	}
 
-	internal static unsafe std.allocator* CopyAllocator(std.allocator* p0, std.allocator* p1)
+	internal static unsafe std.allocator* CopyAllocator(std.allocator* allocator, std.allocator* other)
 	{
-		return p0;
+		return allocator;
 	}
 
-	internal static unsafe std._String_val* GetPairString(std._Compressed_pair* p0)
+	internal static unsafe std._String_val* GetPairString(std._Compressed_pair* pair)
 	{
-		// These accessors all return p0's own address, so both the string and the allocator are
+		// These accessors all return pair's own address, so both the string and the allocator are
 		// addressed at offset zero of the pair.
-		return (std._String_val*)p0;
+		return (std._String_val*)pair;
 	}
 
-	internal static unsafe std._String_val* GetPairStringConst(std._Compressed_pair* p0)
+	internal static unsafe std._String_val* GetPairStringConst(std._Compressed_pair* pair)
 	{
-		return (std._String_val*)p0;
+		return (std._String_val*)pair;
 	}
 
-	internal static unsafe std.allocator* GetPairAllocator(std._Compressed_pair* p0)
+	internal static unsafe std.allocator* GetPairAllocator(std._Compressed_pair* pair)
 	{
-		return (std.allocator*)p0;
+		return (std.allocator*)pair;
 	}
 
-	internal static unsafe std.allocator* GetPairAllocatorConst(std._Compressed_pair* p0)
+	internal static unsafe std.allocator* GetPairAllocatorConst(std._Compressed_pair* pair)
 	{
-		return (std.allocator*)p0;
+		return (std.allocator*)pair;
 	}
 
-	internal static unsafe void ClearPair(std._Compressed_pair* p0)
+	internal static unsafe void ClearPair(std._Compressed_pair* pair)
 	{
 	}
 
-	internal static unsafe ulong GetMaxSize(std.basic_string* p0)
+	internal static unsafe ulong GetMaxSize(std.basic_string* value)
 	{
 		// This is 2^63 - 1, or 9223372036854775807. It is below the ulong.MaxValue returned by
 		// GetAllocatorMaxSize, so taking the minimum of the two yields this value.
 		return 9223372036854775807UL;
 	}
 
-	internal static unsafe ulong* MaxOf(ulong* p0, ulong* p1)
+	internal static unsafe ulong* MaxOf(ulong* left, ulong* right)
 	{
-		// On a tie this returns p0. It returns one of the argument pointers, so the result aliases
+		// On a tie this returns left. It returns one of the argument pointers, so the result aliases
 		// the caller's storage.
-		return *p0 >= *p1 ? p0 : p1;
+		return *left >= *right ? left : right;
 	}
 
-	internal static unsafe sbyte* AllocateChars(std.allocator* p0, ulong p1)
+	internal static unsafe sbyte* AllocateChars(std.allocator* allocator, ulong count)
 	{
 		void* ptr;
 		// Requests of 4096 bytes or more go through AllocateLargeBlock, and 1 to 4095 bytes go
 		// through @new. A zero request returns null without allocating, so null here does not mean
 		// the allocation failed.
-		if (p1 >= 4096UL)
-			ptr = AllocateLargeBlock(p1);
-		else if (p1 != 0UL)
-			ptr = @new(p1);
+		if (count >= 4096UL)
+			ptr = AllocateLargeBlock(count);
+		else if (count != 0UL)
+			ptr = @new(count);
 		else
 			ptr = null;
 		return (sbyte*)ptr;
 	}
 
-	internal static unsafe std._String_val* GetOtherPairString(std._Other_compressed_pair* p0)
+	internal static unsafe std._String_val* GetOtherPairString(std._Other_compressed_pair* pair)
 	{
-		return (std._String_val*)p0;
+		return (std._String_val*)pair;
 	}
 
-	internal static unsafe std._String_val* GetOtherPairStringConst(std._Other_compressed_pair* p0)
+	internal static unsafe std._String_val* GetOtherPairStringConst(std._Other_compressed_pair* pair)
 	{
-		return (std._String_val*)p0;
+		return (std._String_val*)pair;
 	}
 
-	internal static unsafe std.allocator* GetOtherPairAllocator(std._Other_compressed_pair* p0)
+	internal static unsafe std.allocator* GetOtherPairAllocator(std._Other_compressed_pair* pair)
 	{
-		return (std.allocator*)p0;
+		return (std.allocator*)pair;
 	}
 
-	internal static unsafe std.allocator* GetOtherPairAllocatorConst(std._Other_compressed_pair* p0)
+	internal static unsafe std.allocator* GetOtherPairAllocatorConst(std._Other_compressed_pair* pair)
 	{
-		return (std.allocator*)p0;
+		return (std.allocator*)pair;
 	}
 
-	internal static unsafe ulong GetAllocatorMaxSize(std.allocator* __unnamed000)
+	internal static unsafe ulong GetAllocatorMaxSize(std.allocator* allocator)
 	{
 		return ulong.MaxValue;
 	}
 
-	internal static unsafe ulong* MinOf(ulong* p0, ulong* p1)
+	internal static unsafe ulong* MinOf(ulong* left, ulong* right)
 	{
-		// On a tie this returns p0, the same as MaxOf.
-		return *p1 >= *p0 ? p0 : p1;
+		// On a tie this returns left, the same as MaxOf.
+		return *right >= *left ? left : right;
 	}
 
-	internal static unsafe sbyte* Unfancy(sbyte* p0)
+	internal static unsafe sbyte* Unfancy(sbyte* pointer)
 	{
-		return p0;
+		return pointer;
 	}
 
-	internal static unsafe sbyte** AddressOf(sbyte** p0)
+	internal static unsafe sbyte** AddressOf(sbyte** pointer)
 	{
-		return p0;
+		return pointer;
 	}
 
-	internal static unsafe void DestroyPointer(std.allocator* p0, sbyte** p1)
+	internal static unsafe void DestroyPointer(std.allocator* allocator, sbyte** pointer)
 	{
 	}
 
-	internal static unsafe void ConstructPointer(std.allocator* p0, sbyte** p1, sbyte** p2)
+	internal static unsafe void ConstructPointer(std.allocator* allocator, sbyte** pointer, sbyte** value)
 	{
-		*(long*)p1 = *(long*)p2;
+		*(long*)pointer = *(long*)value;
 	}
 
-	internal static unsafe void* AllocateAligned(ulong p0)
+	internal static unsafe void* AllocateAligned(ulong size)
 	{
 		// This uses the same thresholds as AllocateChars: 4096 or more through AllocateLargeBlock,
 		// 1 to 4095 through @new, and zero gives null.
-		if (p0 >= 4096UL)
-			return AllocateLargeBlock(p0);
-		return p0 != 0UL ? @new(p0) : (void*)null;
+		if (size >= 4096UL)
+			return AllocateLargeBlock(size);
+		return size != 0UL ? @new(size) : (void*)null;
 	}
 
-	internal static unsafe std._String_val._Bxty* GetBuffer(std._String_val._Bxty* p0)
+	internal static unsafe std._String_val._Bxty* GetBuffer(std._String_val._Bxty* buffer)
 	{
-		return p0;
+		return buffer;
 	}
 
-	internal static unsafe std.allocator* ForwardAllocator(std.allocator* p0)
+	internal static unsafe std.allocator* ForwardAllocator(std.allocator* allocator)
 	{
-		return p0;
+		return allocator;
 	}
 
-	internal static unsafe sbyte** ForwardPointer(sbyte** p0)
+	internal static unsafe sbyte** ForwardPointer(sbyte** pointer)
 	{
-		return p0;
+		return pointer;
 	}
 
 	internal static unsafe charls.ApiResult JpegLSEncode(void* destination, ulong destinationLength, 
-		ulong* bytesWritten, void* source, ulong sourceLength, JlsParameters* obj, 
+		ulong* bytesWritten, void* source, ulong sourceLength, JlsParameters* parameters, 
 		sbyte* errorMessage)
 	{
 		return JpegLsEncode(destination, destinationLength, bytesWritten, 
 			source, sourceLength, 
-			obj, errorMessage);
+			parameters, errorMessage);
 	}
 
 	internal static unsafe charls.ApiResult JpegLSDecode(void* destination, int destinationLength, 
-		void* source, ulong sourceLength, JlsParameters* obj, 
+		void* source, ulong sourceLength, JlsParameters* parameters, 
 		sbyte* errorMessage)
 	{
 		// destinationLength must be non-negative. It is sign-extended on widening, so -1 would
 		// reach the decoder as 18446744073709551615.
 		return JpegLsDecode(destination, (ulong)destinationLength, source, 
 			sourceLength,
-			obj, errorMessage);
+			parameters, errorMessage);
 	}
 
 	internal static unsafe jpeg_error_mgr* jpeg_std_error_12(jpeg_error_mgr* err)
@@ -788,9 +788,9 @@ internal partial class Module1
 	}
 
 	internal static unsafe void jpeg_set_quality_12(jpeg_compress_struct* cinfo, int quality, 
-		int b)
+		int force_baseline)
 	{
-		jpeg12_set_quality(cinfo, quality, b);
+		jpeg12_set_quality(cinfo, quality, force_baseline);
 	}
 
 	internal static unsafe void jpeg_simple_progression_12(jpeg_compress_struct* cinfo)
@@ -810,9 +810,9 @@ internal partial class Module1
 		jpeg12_set_colorspace(cinfo, in_color_space);
 	}
 
-	internal static unsafe void jpeg_start_compress_12(jpeg_compress_struct* cinfo, int b)
+	internal static unsafe void jpeg_start_compress_12(jpeg_compress_struct* cinfo, int write_all_tables)
 	{
-		jpeg12_start_compress(cinfo, b);
+		jpeg12_start_compress(cinfo, write_all_tables);
 	}
 
 	internal static unsafe uint jpeg_write_scanlines_12(jpeg_compress_struct* cinfo, 
@@ -887,11 +887,11 @@ internal partial class Module1
 	}
 
 	internal static unsafe void jpeg_set_quality_16(jpeg_compress_struct* cinfo, int quality, 
-		[MarshalAs(UnmanagedType.U1)] bool b)
+		[MarshalAs(UnmanagedType.U1)] bool force_baseline)
 	{
 		// The 16-bit wrappers take a bool and pass 0 or 1. The 12-bit wrappers pass an int through
 		// unchanged.
-		jpeg16_set_quality(cinfo, quality, (b ? 1 : 0));
+		jpeg16_set_quality(cinfo, quality, (force_baseline ? 1 : 0));
 	}
 
 	internal static unsafe void jpeg_simple_progression_16(jpeg_compress_struct* cinfo)
@@ -912,9 +912,9 @@ internal partial class Module1
 	}
 
 	internal static unsafe void jpeg_start_compress_16(jpeg_compress_struct* cinfo, 
-		[MarshalAs(UnmanagedType.U1)] bool b)
+		[MarshalAs(UnmanagedType.U1)] bool write_all_tables)
 	{
-		jpeg16_start_compress(cinfo, (b ? 1 : 0));
+		jpeg16_start_compress(cinfo, (write_all_tables ? 1 : 0));
 	}
 
 	internal static unsafe void jpeg_write_scanlines_16(jpeg_compress_struct* cinfo, 
@@ -1233,7 +1233,7 @@ internal partial class Module1
 	[PrePrepareMethod]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[SecurityCritical]
-	internal static void OnDomainUnload(object A_0, EventArgs A_1)
+	internal static void OnDomainUnload(object sender, EventArgs e)
 	{
 		// This runs at most once per domain, because only the first caller gets past the Exchange.
 		// Nothing happens if the domain never finished initializing.
@@ -1279,16 +1279,16 @@ internal partial class Module1
 	}
 
 	[SecurityCritical]
-	internal static unsafe LanguageSupport* ConstructLanguageSupport(LanguageSupport* p0)
+	internal static unsafe LanguageSupport* ConstructLanguageSupport(LanguageSupport* languageSupport)
 	{
-		AllocHandle((gcroot*)p0);
-		return p0;
+		AllocHandle((gcroot*)languageSupport);
+		return languageSupport;
 	}
 
 	[SecurityCritical]
-	internal static unsafe void DestroyLanguageSupport(LanguageSupport* p0)
+	internal static unsafe void DestroyLanguageSupport(LanguageSupport* languageSupport)
 	{
-		FreeHandle((gcroot*)p0);
+		FreeHandle((gcroot*)languageSupport);
 	}
 
 	[DebuggerStepThrough]
@@ -1350,35 +1350,35 @@ internal partial class Module1
 
 	[SecurityCritical]
 	[DebuggerStepThrough]
-	internal static unsafe gcroot* SetHandleString(gcroot* p0, string p1)
+	internal static unsafe gcroot* SetHandleString(gcroot* handleCookie, string value)
 	{
-		IntPtr ptr = (IntPtr)(long)*(uint**)p0;
+		IntPtr ptr = (IntPtr)(long)*(uint**)handleCookie;
 		GCHandle handle = GCHandle.FromIntPtr(ptr);
-		handle.Target = p1;
-		return p0;
+		handle.Target = value;
+		return handleCookie;
 	}
 
 	[SecurityCritical]
 	[DebuggerStepThrough]
-	internal static unsafe void FreeHandle(gcroot* p0)
+	internal static unsafe void FreeHandle(gcroot* handleCookie)
 	{
-		IntPtr ptr = (IntPtr)(long)*(uint**)p0;
+		IntPtr ptr = (IntPtr)(long)*(uint**)handleCookie;
 		// Zeroing the slot after Free makes any later lookup throw instead of resolving a freed
 		// handle.
 		GCHandle.FromIntPtr(ptr).Free();
-		*(uint**)p0 = null;
+		*(uint**)handleCookie = null;
 	}
 
 	[SecuritySafeCritical]
 	[DebuggerStepThrough]
-	internal static unsafe gcroot* AllocHandle(gcroot* p0)
+	internal static unsafe gcroot* AllocHandle(gcroot* handleCookie)
 	{
 		// The handle is allocated with a null target, and SetHandleString fills it in later. It is
 		// a normal handle, not a pinned one: the string stays alive without its address being
 		// fixed.
 		IntPtr ptr = GCHandle.ToIntPtr(GCHandle.Alloc(null));
-		*(uint**)p0 = (uint*)ptr.ToPointer();
-		return p0;
+		*(uint**)handleCookie = (uint*)ptr.ToPointer();
+		return handleCookie;
 	}
 
 	[DebuggerStepThrough]
@@ -1555,8 +1555,8 @@ internal partial class Module1
 		ModuleHandle moduleHandle = GetThisModuleHandle();
 		// The argument carries a metadata token, not a callable address. Only its low 32 bits are
 		// used, and it is resolved against this module, so the token must come from this module.
-		RuntimeMethodHandle index = moduleHandle.ResolveMethodHandle((int)(long)methodToken);
-		IntPtr functionPointer = index.GetFunctionPointer();
+		RuntimeMethodHandle methodHandle = moduleHandle.ResolveMethodHandle((int)(long)methodToken);
+		IntPtr functionPointer = methodHandle.GetFunctionPointer();
 		return (delegate*<void*>)functionPointer.ToPointer();
 	}
 }
