@@ -648,9 +648,9 @@ internal partial class Module1
 
 	internal static unsafe ulong GetMaxSize(std.basic_string* value)
 	{
-		// This is 2^63 - 1, or 9223372036854775807. It is below the ulong.MaxValue returned by
-		// GetAllocatorMaxSize, so taking the minimum of the two yields this value.
-		return 9223372036854775807UL;
+		// This is 2^63 - 1. It is below the ulong.MaxValue returned by GetAllocatorMaxSize, so
+		// taking the minimum of the two yields this value.
+		return long.MaxValue;
 	}
 
 	internal static unsafe ulong* MaxOf(ulong* left, ulong* right)
@@ -731,7 +731,7 @@ internal partial class Module1
 		// 1 to 4095 through @new, and zero gives null.
 		if (size >= 4096UL)
 			return AllocateLargeBlock(size);
-		return size != 0UL ? @new(size) : (void*)null;
+		return size != 0UL ? @new(size) : null;
 	}
 
 	internal static unsafe std._String_val._Bxty* GetBuffer(std._String_val._Bxty* buffer)
@@ -1107,15 +1107,10 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool __scrt_is_safe_for_managed_code()
 	{
-		int num;
 		// Reasons 0 and 1 are DllMain's process detach and attach, when the loader lock is held
 		// and managed code must not run. The comparison is unsigned, and every larger value counts
 		// as allowed.
-		if (__scrt_native_dllmain_reason <= 1U)
-			num = 0;
-		else
-			num = 1;
-		return num != 0;
+		return __scrt_native_dllmain_reason > 1U;
 	}
 
 	[SecuritySafeCritical]
@@ -1130,15 +1125,11 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsNativeInitializationNeeded()
 	{
-		int num;
 		// && binds tighter than ||. The result is true when HasPerProcessInitializers() holds and
 		// perProcessInitialized is clear, or when HasNativeInitializers() holds, nativeInitialized is
 		// clear and native startup is still uninitialized.
-		if (HasPerProcessInitializers() && !perProcessInitialized || HasNativeInitializers() && !nativeInitialized && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)
-			num = 1;
-		else
-			num = 0;
-		return (byte)num != 0;
+		return HasPerProcessInitializers() && !perProcessInitialized ||
+			HasNativeInitializers() && !nativeInitialized && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -1242,9 +1233,9 @@ internal partial class Module1
 		// The decrement happens before the callbacks run. UninitializeDefaultDomain runs only for
 		// the caller whose decrement brought domainCount to exactly zero, and it is skipped if the
 		// callbacks throw.
-		bool flag = Interlocked.Decrement(ref domainCount) == 0;
+		bool lastDomain = Interlocked.Decrement(ref domainCount) == 0;
 		RunAppExitCallbacks();
-		if (!flag)
+		if (!lastDomain)
 			return;
 		UninitializeDefaultDomain();
 	}
@@ -1258,9 +1249,9 @@ internal partial class Module1
 		{
 			// This uses the same order as OnDomainUnload. It is reached only when Initialize
 			// failed after raising domainCount.
-			bool flag = Interlocked.Decrement(ref domainCount) == 0;
+			bool lastDomain = Interlocked.Decrement(ref domainCount) == 0;
 			RunAppExitCallbacks();
-			if (!flag)
+			if (!lastDomain)
 				return;
 			UninitializeDefaultDomain();
 		}
@@ -1296,7 +1287,7 @@ internal partial class Module1
 	[SecurityCritical]
 	internal static unsafe void Initialize(LanguageSupport* handleCookie)
 	{
-		bool flag = false;
+		bool domainCounted = false;
 		RuntimeHelpers.PrepareConstrainedRegions();
 		try
 		{
@@ -1310,12 +1301,12 @@ internal partial class Module1
 			}
 			finally
 			{
-				// The increment and the flag are set inside the finally block of a constrained
-				// region, so a thread abort cannot fall between them. The flag is therefore true
+				// The increment and domainCounted are set inside the finally block of a constrained
+				// region, so a thread abort cannot fall between them. domainCounted is therefore true
 				// exactly when domainCount was raised, and the decrement in CleanupOnFailure pairs
 				// with it.
 				Interlocked.Increment(ref domainCount);
-				flag = true;
+				domainCounted = true;
 			}
 			InitializeStages(handleCookie);
 		}
@@ -1324,7 +1315,7 @@ internal partial class Module1
 			// Cleanup runs only if domainCount was raised, since decrementing without a matching
 			// increment would unbalance the count. The thrown exception carries the handle string,
 			// which names the last stage that set a message.
-			if (flag)
+			if (domainCounted)
 				CleanupOnFailure(handleCookie, ex);
 			ThrowModuleLoadException(GetHandleString((gcroot*)handleCookie), ex);
 		}
@@ -1332,9 +1323,9 @@ internal partial class Module1
 		{
 			// A bare catch also handles throws that are not an Exception, such as from native
 			// code, so no inner exception can be attached.
-			if (flag)
+			if (domainCounted)
 				CleanupOnFailure(handleCookie, null);
-			ThrowModuleLoadException(GetHandleString((gcroot*)handleCookie), (Exception)null);
+			ThrowModuleLoadException(GetHandleString((gcroot*)handleCookie), null);
 		}
 	}
 
@@ -1344,16 +1335,14 @@ internal partial class Module1
 		// The cookie's first pointer-sized word holds the GCHandle as an IntPtr. FreeHandle zeroes
 		// that word, and GCHandle.FromIntPtr throws on zero, so neither Get nor Set may follow
 		// FreeHandle.
-		IntPtr ptr = (IntPtr)(long)*(uint**)handleCookie;
-		return (string)GCHandle.FromIntPtr(ptr).Target;
+		return (string)GCHandle.FromIntPtr((IntPtr)handleCookie->handle).Target;
 	}
 
 	[SecurityCritical]
 	[DebuggerStepThrough]
 	internal static unsafe gcroot* SetHandleString(gcroot* handleCookie, string value)
 	{
-		IntPtr ptr = (IntPtr)(long)*(uint**)handleCookie;
-		GCHandle handle = GCHandle.FromIntPtr(ptr);
+		GCHandle handle = GCHandle.FromIntPtr((IntPtr)handleCookie->handle);
 		handle.Target = value;
 		return handleCookie;
 	}
@@ -1362,11 +1351,10 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static unsafe void FreeHandle(gcroot* handleCookie)
 	{
-		IntPtr ptr = (IntPtr)(long)*(uint**)handleCookie;
 		// Zeroing the slot after Free makes any later lookup throw instead of resolving a freed
 		// handle.
-		GCHandle.FromIntPtr(ptr).Free();
-		*(uint**)handleCookie = null;
+		GCHandle.FromIntPtr((IntPtr)handleCookie->handle).Free();
+		handleCookie->handle = null;
 	}
 
 	[SecuritySafeCritical]
@@ -1376,8 +1364,7 @@ internal partial class Module1
 		// The handle is allocated with a null target, and SetHandleString fills it in later. It is
 		// a normal handle, not a pinned one: the string stays alive without its address being
 		// fixed.
-		IntPtr ptr = GCHandle.ToIntPtr(GCHandle.Alloc(null));
-		*(uint**)handleCookie = (uint*)ptr.ToPointer();
+		handleCookie->handle = GCHandle.ToIntPtr(GCHandle.Alloc(null)).ToPointer();
 		return handleCookie;
 	}
 
@@ -1389,8 +1376,7 @@ internal partial class Module1
 		// the GCHandle is returned boxed.
 		if (lockHandle == null)
 			return null;
-		IntPtr ptr = (IntPtr)(long)lockHandle;
-		return GCHandle.FromIntPtr(ptr);
+		return GCHandle.FromIntPtr((IntPtr)lockHandle);
 	}
 
 	[SecurityCritical]
@@ -1406,12 +1392,7 @@ internal partial class Module1
 	[SecurityCritical]
 	internal static bool IsLockInitialized()
 	{
-		int num;
-		if (GetLockObject() == null)
-			num = 0;
-		else
-			num = 1;
-		return (byte)num != 0;
+		return GetLockObject() != null;
 	}
 
 	[SecurityCritical]
@@ -1425,7 +1406,7 @@ internal partial class Module1
 			SetLockObject(new object());
 			lockCount = 0;
 		}
-		lockCount = lockCount + 1;
+		lockCount++;
 	}
 
 	[DebuggerStepThrough]
@@ -1434,7 +1415,7 @@ internal partial class Module1
 	{
 		// Each call must pair with an earlier AddLockReference. DestroyLockObject runs only when the
 		// count returns to exactly zero.
-		lockCount = lockCount + -1;
+		lockCount--;
 		if (lockCount != 0)
 			return;
 		DestroyLockObject();
@@ -1459,16 +1440,16 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool TryEnterLock()
 	{
-		bool flag = false;
+		bool entered = false;
 		// This returns false without locking when no lock exists. Call TryExitLock only after
 		// TryEnterLock returned true, because Monitor.Exit throws SynchronizationLockException on
 		// a thread that does not hold the lock.
 		if (IsLockInitialized())
 		{
 			EnterLock();
-			flag = true;
+			entered = true;
 		}
-		return flag;
+		return entered;
 	}
 
 	[SecurityCritical]
@@ -1476,13 +1457,13 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool TryExitLock()
 	{
-		bool flag = false;
+		bool exited = false;
 		if (IsLockInitialized())
 		{
 			ExitLock();
-			flag = true;
+			exited = true;
 		}
-		return flag;
+		return exited;
 	}
 
 	[DebuggerStepThrough]
@@ -1505,11 +1486,10 @@ internal partial class Module1
 	[SecurityCritical]
 	internal static unsafe int _initatexit_m()
 	{
-		bool flag = true;
-		int num = 0;
+		int result = 0;
 		// This returns 1 only when the lock is initialized. When it returns 0, the list fields are
 		// left as they were.
-		if (InitializeLock() == flag)
+		if (InitializeLock())
 		{
 			IntPtr ptr = Marshal.AllocHGlobal(256);
 			__onexitbegin_m = (delegate*<void>*)EncodePointer(ptr.ToPointer());
@@ -1518,17 +1498,16 @@ internal partial class Module1
 			// list. Both pointers are stored encoded and must go through DecodePointer before they
 			// are dereferenced.
 			__exit_list_size_m = 32UL;
-			num = 1;
+			result = 1;
 		}
-		return num;
+		return result;
 	}
 
 	[SecurityCritical]
 	[DebuggerStepThrough]
 	internal static unsafe int _initatexit_app_domain()
 	{
-		bool flag = true;
-		if (InitializeLock() == flag)
+		if (InitializeLock())
 		{
 			IntPtr ptr = Marshal.AllocHGlobal(256);
 			// This uses the same layout as _initatexit_m: 256 bytes, 32 slots of 8 bytes, stored
